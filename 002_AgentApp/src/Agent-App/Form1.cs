@@ -68,7 +68,7 @@ namespace Agent_App
 
                 Commands.getLocalIp();
 
-                string ver = IIS_Tools.IIS_ver;//init IIS_ver
+                string ver = IIS_Tools.get_IIS_ver() + "." + IIS_Tools.iis_ver_min;//init IIS_ver
 
                 Remote_Server_Tools.user_homes[Remote_Server_Tools.local_ip_addresses[0]] = desktop;
             }
@@ -1053,7 +1053,7 @@ namespace Agent_App
                 "sc.exe",
                 "create Pelrevo_S3_Service binPath= \"" + Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +
                 "\\Pelrevo_S3_Service.exe\" obj= ." + "\\" + Environment.UserName + " password= \"" + ser_inst.tb_pass.Text.Replace("\"", "\\\"") + "\"" + (ser_inst.cb_start_type.SelectedIndex == 1 ? " start= auto" : ""),
-                ref res));
+                out res));
                 console.WriteToLog(res);
             }
             catch (Exception ex)
@@ -1068,7 +1068,7 @@ namespace Agent_App
         private void uninstallToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string res = "";
-            Remote_Server_Tools.execute_shell_command("sc.exe", " delete Pelrevo_S3_Service", ref res);
+            Remote_Server_Tools.execute_shell_command("sc.exe", " delete Pelrevo_S3_Service", out res);
             console.WriteToLog(res);
             service = null;
             AppMode_Click(AppMode,null);
