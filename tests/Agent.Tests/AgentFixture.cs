@@ -18,6 +18,7 @@ namespace Agent.Tests
         public const string CcpUrl = "http://127.0.0.1:8443";
         public const string Login = "agent@example.com";
         public const string Password = "secret";
+        public const string BundleDir = "/tmp/s3_bundle";
         public static readonly string AppDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         public Form1 Form;
 
@@ -73,7 +74,7 @@ namespace Agent.Tests
 
         public static T OpenForm<T>() where T : Form
         {
-            return Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+            return Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
         }
 
         public static void Click(Form form, string text)

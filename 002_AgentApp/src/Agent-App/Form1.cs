@@ -561,7 +561,7 @@ namespace Agent_App
                 continue_flag = res ? false : true;
                 string run_args = String.Join(" ",Program.run_args) + " --update";
                 if (res_ser_stop)
-                    run_args += " --run_service";
+                    run_args += " --start_service";
                 console.WriteLine(Assembly.GetEntryAssembly().Location + " " + run_args);
                 Process new_p = Process.Start(Assembly.GetEntryAssembly().Location, run_args);
                 console.WriteLine(new_p.StartTime.ToString());
