@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Agent_App;
 using Common_Tools;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Agent.Tests
@@ -22,15 +23,45 @@ namespace Agent.Tests
         public static readonly string AppDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         public Form1 Form;
 
+        public const string Windir = "/tmp/s3_windir";
+        public const string CatalinaHome = "/tmp/s3_tomcat";
+
+        //this machine's IIS (the ServerManager stand-in's applicationHost.config under %windir%) and Tomcat (CATALINA_HOME)
+        private static void LocalServers()
+        {
+            Directory.CreateDirectory(Windir + "/System32/inetsrv/config");
+            Directory.CreateDirectory(Windir + "/inetpub/wwwroot");
+            File.WriteAllText(Windir + "/System32/inetsrv/config/applicationHost.config",
+                "<configuration><system.applicationHost><sites><site name=\"Default Web Site\" id=\"1\"><application path=\"/\">" +
+                "<virtualDirectory path=\"/\" physicalPath=\"" + Windir + "/inetpub/wwwroot\" /></application><bindings>" +
+                "<binding protocol=\"http\" bindingInformation=\"*:80:\" /><binding protocol=\"https\" bindingInformation=\"*:443:www.local.example\" " +
+                "certificateHash=\"00\" certificateStoreName=\"MY\" /></bindings></site></sites></system.applicationHost></configuration>");
+            Environment.SetEnvironmentVariable("windir", Windir);
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\InetStp\Components", "Managementconsole", 1);
+
+            Directory.CreateDirectory(CatalinaHome + "/conf");
+            File.WriteAllText(CatalinaHome + "/conf/server.xml", "<Server><Service name=\"Catalina\">" +
+                "<Connector port=\"8443\" SSLEnabled=\"true\" keystoreFile=\"conf/keystore.jks\" keystorePass=\"changeit\" />" +
+                "<Connector port=\"8444\" SSLEnabled=\"true\"><SSLHostConfig hostName=\"api.local.example\">" +
+                "<Certificate certificateFile=\"conf/api.crt\" certificateKeyFile=\"conf/api.key\" /></SSLHostConfig></Connector></Service></Server>");
+            Environment.SetEnvironmentVariable("CATALINA_HOME", CatalinaHome);
+        }
+
         public AgentFixture()
         {
+            LocalServers();
             File.WriteAllText(Path.Combine(AppDir, "servers.conf"), "");
+            File.WriteAllText(Path.Combine(AppDir, "alt_server_path.conf"), "<server 127.0.0.1>\nApachePath ~/apache2\nNginxPath ~/nginx\n</server>\n");
             SSL_Tools.ccp_url = SSL_Tools.sasp_url = CcpUrl;
+            ServicePointManager.DefaultConnectionLimit = 20; //the tests' own requests beside the agent's long poll, in one process
             Start();
         }
 
+        //a restart in this process takes a new uid: the command mutex, named after the uid, stays with the stopped agent's thread
         public void Start()
         {
+            if (Form != null)
+                NewUid();
             Commands.servers.Clear();
             var ready = new ManualResetEvent(false);
             var ui = new Thread(() =>
@@ -57,6 +88,12 @@ namespace Agent.Tests
             Wait(Registered, 30);
         }
 
+        public static void NewUid()
+        {
+            Registry.CurrentUser.OpenSubKey(@"Software\Pelrevo\Agent", true).DeleteValue("uid");
+            typeof(SSL_Tools).GetField("Uid", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+
         public bool Registered()
         {
             return Form.tb_ass_num.Text == "Agent " + SSL_Tools.uid;
@@ -75,6 +112,40 @@ namespace Agent.Tests
         public static T OpenForm<T>() where T : Form
         {
             return Application.OpenForms.OfType<T>().LastOrDefault(f => f.Visible);
+        }
+
+        public ToolStripItem MenuItem(string menu, string item = null)
+        {
+            ToolStripItem top = Form.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().First(i => i.Text == menu);
+            return item == null ? top : ((ToolStripMenuItem)top).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item);
+        }
+
+        //a menu item that opens a dialog: clicked without waiting for it
+        public void ClickMenu(string menu, string item = null)
+        {
+            ToolStripItem menu_item = MenuItem(menu, item);
+            Form.BeginInvoke((Action)(() => menu_item.PerformClick()));
+        }
+
+        //File > Set SSH keys > from the S3 server
+        public void SetKeysFromS3()
+        {
+            ClickMenu("Set SSH keys");
+            Click(WaitForm<Key_generation_type>(), "Get keys from the S3 server");
+            Wait(() => Remote_Server_Tools.key_data != null && !MenuItem("Set SSH keys").Visible, 30);
+        }
+
+        public static T WaitForm<T>() where T : Form
+        {
+            Wait(() => OpenForm<T>() != null, 30);
+            return OpenForm<T>();
+        }
+
+        public static void AnswerMessageBox(string button)
+        {
+            Func<Form> box = () => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+            Wait(() => box() != null, 30);
+            Click(box(), button);
         }
 
         public static void Click(Form form, string text)
@@ -125,6 +196,7 @@ namespace Agent.Tests
         public void Dispose()
         {
             File.Delete(Path.Combine(AppDir, "servers.conf"));
+            File.Delete(Path.Combine(AppDir, "alt_server_path.conf"));
         }
     }
 

@@ -23,12 +23,6 @@ namespace Agent.Tests
             this.agent = agent;
         }
 
-        private static void NewUid()
-        {
-            Registry.CurrentUser.OpenSubKey(@"Software\Pelrevo\Agent", true).DeleteValue("uid");
-            typeof(SSL_Tools).GetField("Uid", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
-
         [Fact]
         public void Polled_commands_are_answered_with_their_trid_and_unknown_ones_with_error_3()
         {
@@ -41,7 +35,7 @@ namespace Agent.Tests
         [Fact]
         public void New_uid_gets_403_and_is_registered_through_the_Reg_agent_dialog()
         {
-            NewUid();
+            AgentFixture.NewUid();
             Assert.Equal("403", SSL_Tools.PostRequest("", SSL_Tools.ccp_url + "/ws/commandrequest")["errorCode"]);
             AgentFixture.Wait(() => AgentFixture.OpenForm<Reg_agent>() != null, 30);
             Reg_agent dialog = AgentFixture.OpenForm<Reg_agent>();
@@ -64,14 +58,9 @@ namespace Agent.Tests
                 key.DeleteValue("ssh-public", false);
             }
             Remote_Server_Tools.key_data = null;
-            ToolStripItem set_keys = agent.Form.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().First(i => i.Text == "Set SSH keys");
-            agent.Form.Invoke((Action)(() => set_keys.Visible = true));
+            agent.Form.Invoke((Action)(() => agent.MenuItem("Set SSH keys").Visible = true));
 
-            agent.Form.BeginInvoke((Action)(() => set_keys.PerformClick()));
-            AgentFixture.Wait(() => AgentFixture.OpenForm<Key_generation_type>() != null, 30);
-            AgentFixture.Click(AgentFixture.OpenForm<Key_generation_type>(), "Get keys from the S3 server");
-
-            AgentFixture.Wait(() => !set_keys.Visible, 30);
+            agent.SetKeysFromS3();
             Assert.StartsWith("-----BEGIN RSA PRIVATE KEY-----", Encoding.ASCII.GetString(Remote_Server_Tools.key_data));
             byte[] pub = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", null);
             Assert.StartsWith("ssh-rsa ", Encoding.ASCII.GetString(pub));
@@ -88,12 +77,18 @@ namespace Agent.Tests
             AgentFixture.Click(Application.OpenForms.Cast<Form>().First(f => f.Visible && f.Text == "Information"), "Yes");
 
             AgentFixture.Wait(() => agent.Form.IsDisposed, 30);
-            Assert.Equal("new", File.ReadAllText(probe));
             string[] backups = Directory.GetFiles(AgentFixture.AppDir, "S3_Update_Probe.dll_*");
-            Assert.Equal("old", File.ReadAllText(backups.Single()));
-            foreach (string file in backups.Concat(new[] { probe }))
-                File.Delete(file);
-            agent.Start();
+            try
+            {
+                Assert.Equal("new", File.ReadAllText(probe));
+                Assert.Equal("old", File.ReadAllText(backups.Single()));
+            }
+            finally
+            {
+                foreach (string file in backups.Concat(new[] { probe }))
+                    File.Delete(file);
+                agent.Start();
+            }
         }
 
         [Fact]

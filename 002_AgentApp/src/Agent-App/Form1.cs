@@ -934,7 +934,7 @@ namespace Agent_App
                     return;
                 }
 
-                File.AppendAllText("servers.conf", "\r\n" + ssh_connection_form.tb_server.Text + " " + ssh_connection_form.tb_user.Text + " " + ssh_connection_form.tB_port.Text + "\n");
+                File.AppendAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\servers.conf", "\r\n" + ssh_connection_form.tb_server.Text + " " + ssh_connection_form.tb_user.Text + " " + ssh_connection_form.tB_port.Text + "\n");
                 Commands.servers[ssh_connection_form.tb_server.Text] = ssh_connection_form.tb_user.Text;
 
                 lv_servers.Items.Add(ssh_connection_form.tb_server.Text).SubItems.Add(""); 
@@ -948,7 +948,7 @@ namespace Agent_App
             }
             else
             {
-                File.AppendAllText("servers.conf", "\r\n" + ssh_connection_form.tb_server.Text + "\n");
+                File.AppendAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\servers.conf", "\r\n" + ssh_connection_form.tb_server.Text + "\n");
                 Commands.servers[ssh_connection_form.tb_server.Text] = string.Empty;
 
                 lv_servers.Items.Add(ssh_connection_form.tb_server.Text).SubItems.Add("");
@@ -978,7 +978,7 @@ namespace Agent_App
             }
             console.WriteLine("---\r\n" + lines + "\r\n---");
 
-            File.WriteAllText("servers.conf", lines);
+            File.WriteAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\servers.conf", lines);
             Commands.configuration_changed = 1;
             if (Remote_Server_Tools.SSHclients.Keys.Contains(selected_ip))
             {

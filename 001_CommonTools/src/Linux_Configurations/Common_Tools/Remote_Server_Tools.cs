@@ -967,7 +967,7 @@ namespace Common_Tools
                             using (var cmdd = ssh_client.CreateCommand("eval echo ~$USER"))
                             {
                                 cmdd.Execute();
-                                user_home = cmdd.Result.Trim();
+                                user_homes[host] = cmdd.Result.Trim();
                             }
                             b_res = true;
                             Commands.servers_available[host] = 1;
@@ -998,7 +998,7 @@ namespace Common_Tools
                 try
                 {
                     console.WriteLine("lock in trid " + Thread.CurrentThread.ManagedThreadId);
-                    if (!computer_info.Contains(host))
+                    if (!computer_info.Contains(host) || !"".Equals(computer_os_info))
                     {
                         computer_info[host] = computer_os_info;
                     }

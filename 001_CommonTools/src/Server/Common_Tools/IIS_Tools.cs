@@ -464,7 +464,7 @@ namespace Common_Tools
             try
             {
                 if ("no-domain".Equals(domain)) return true;
-                Site webSite = serverMgr.Sites[domain];
+                Site webSite = serverMgr.Sites[domain.Replace("+", " ")];
 
                 console.WriteLine("Site Exisis " + domain + " " + webSite.Name);
                 Binding https_binding = null;
