@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -182,6 +183,14 @@ namespace Agent.Tests
             }, seconds);
             Assert.Equal(trid, answer["trid"]);
             return answer;
+        }
+
+        public static string Shell(string command)
+        {
+            var p = Process.Start(new ProcessStartInfo("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
         }
 
         public static string Post(string url, string data)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -52,14 +51,6 @@ namespace Agent.Tests
             for (int i = 0; i < pairs.Length; i += 2)
                 data += "&" + pairs[i] + "=" + Uri.EscapeDataString(pairs[i + 1]);
             return AgentFixture.Run(data);
-        }
-
-        private static string Shell(string command)
-        {
-            var p = Process.Start(new ProcessStartInfo("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
         }
 
         private ListViewItem Item(string server)
@@ -192,13 +183,13 @@ namespace Agent.Tests
             string dir = Home + "/Pelrevo_AI/plain.example.com/key/";
             Assert.True(File.Exists(dir + "plain.example.com.key2001_temp"));
             File.WriteAllText("/tmp/plain.csr", plain["csr"].ToString());
-            Assert.DoesNotContain("Subject Alternative Name", Shell("openssl req -noout -text -in /tmp/plain.csr"));
+            Assert.DoesNotContain("Subject Alternative Name", AgentFixture.Shell("openssl req -noout -text -in /tmp/plain.csr"));
 
             Assert.Equal("0", Run("8", "domain", "plain.example.com", "order", "2001")["errorCode"]);
             Assert.True(File.Exists(dir + "plain.example.com.key2001") && File.Exists(dir + "plain.example.com.csr2001"));
 
             File.WriteAllText("/tmp/alt.csr", Csr("2002")["csr"].ToString());
-            string text = Shell("openssl req -noout -text -in /tmp/alt.csr");
+            string text = AgentFixture.Shell("openssl req -noout -text -in /tmp/alt.csr");
             Assert.Contains("DNS:www.example.com, DNS:example.com", text);
             Assert.Contains("CN = www.example.com", text);
 
@@ -215,12 +206,12 @@ namespace Agent.Tests
             Hashtable answer = Run("5", "domain", "www.example.com", "cn", "www.example.com", "order", "3001", "sid", "1",
                 "certpath", Home + "/ssl/example.crt", "keypath", Home + "/ssl/example.key", "chainpath", Home + "/ssl/chain.crt");
             Assert.Equal("0", answer["errorCode"]);
-            Assert.Contains("CN = Stand-in Intermediate CA", Shell("openssl x509 -noout -issuer -in " + Home + "/ssl/example.crt"));
-            Assert.Equal(Shell("openssl x509 -noout -modulus -in " + Home + "/ssl/example.crt"), Shell("openssl rsa -noout -modulus -in " + Home + "/ssl/example.key"));
+            Assert.Contains("CN = Stand-in Intermediate CA", AgentFixture.Shell("openssl x509 -noout -issuer -in " + Home + "/ssl/example.crt"));
+            Assert.Equal(AgentFixture.Shell("openssl x509 -noout -modulus -in " + Home + "/ssl/example.crt"), AgentFixture.Shell("openssl rsa -noout -modulus -in " + Home + "/ssl/example.key"));
             string chain = File.ReadAllText(Home + "/ssl/chain.crt");
             Assert.Equal(2, chain.Split(new[] { "BEGIN CERTIFICATE" }, StringSplitOptions.None).Length - 1);
             File.WriteAllText("/tmp/chain_first.crt", chain.Substring(0, chain.IndexOf("-----END CERTIFICATE-----") + 25));
-            Assert.Contains("Stand-in Intermediate CA", Shell("openssl x509 -noout -subject -in /tmp/chain_first.crt"));
+            Assert.Contains("Stand-in Intermediate CA", AgentFixture.Shell("openssl x509 -noout -subject -in /tmp/chain_first.crt"));
             Assert.NotEmpty(Directory.GetFiles(Home + "/ssl", "chain.crt.bak_*"));
         }
 
@@ -232,7 +223,7 @@ namespace Agent.Tests
             Hashtable answer = Run("5", "domain", "TomcatSite1", "cn", "www.example.com", "order", "3002", "sid", "1",
                 "certpath", Home + "/tomcat9/conf/keystore.jks", "chainpath", "*:8443");
             Assert.Equal("0", answer["errorCode"]);
-            Assert.Contains("CN=www.example.com", Shell("keytool -list -v -keystore " + Home + "/tomcat9/conf/keystore.jks -storepass changeit"));
+            Assert.Contains("CN=www.example.com", AgentFixture.Shell("keytool -list -v -keystore " + Home + "/tomcat9/conf/keystore.jks -storepass changeit"));
             Assert.NotEmpty(Directory.GetFiles(Home + "/tomcat9/conf", "keystore.jks.bak_*"));
         }
 
@@ -247,7 +238,7 @@ namespace Agent.Tests
             Assert.Equal("255", Run("5", common.Concat(new[] { "order", "3004", "certpath", Home + "/ssl/other.crt" }).ToArray())["errorCode"]);
 
             Csr("3005");
-            Shell("openssl genrsa -out " + Home + "/Pelrevo_AI/www.example.com/key/www.example.com.key3005 2048");
+            AgentFixture.Shell("openssl genrsa -out " + Home + "/Pelrevo_AI/www.example.com/key/www.example.com.key3005 2048");
             Assert.Equal("254", Run("5", common.Concat(new[] { "order", "3005", "certpath", Home + "/ssl/other.crt" }).ToArray())["errorCode"]);
         }
 
@@ -260,7 +251,7 @@ namespace Agent.Tests
 
             Csr("3006");
             Assert.Equal("0", Run("9", "sid", "1", "order", "3006", "certpath", "~/ssl/3006.zip")["errorCode"]);
-            Assert.Contains("www_example_com.crt", Shell("unzip -l " + Home + "/ssl/3006.zip"));
+            Assert.Contains("www_example_com.crt", AgentFixture.Shell("unzip -l " + Home + "/ssl/3006.zip"));
         }
     }
 }

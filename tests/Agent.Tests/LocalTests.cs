@@ -49,14 +49,6 @@ namespace Agent.Tests
             return AgentFixture.Run(data);
         }
 
-        private static string Shell(string command)
-        {
-            var p = Process.Start(new ProcessStartInfo("bash", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-
         [Fact]
         public void Local_IIS_and_Tomcat_add_and_remove_the_local_server_line()
         {
@@ -93,7 +85,7 @@ namespace Agent.Tests
             Hashtable answer = Run("4", "domain", "www.local.example", "order", "4001", "subject", "/C=US/O=Local\\/Branch/CN=www.local.example",
                 "altNames", "DNS:www.local.example,DNS:local.example");
             File.WriteAllText("/tmp/local.csr", answer["csr"].ToString());
-            string text = Shell("openssl req -noout -text -in /tmp/local.csr");
+            string text = AgentFixture.Shell("openssl req -noout -text -in /tmp/local.csr");
             Assert.Contains("O = Local/Branch", text);
             Assert.Contains("DNS:www.local.example, DNS:local.example", text);
             Assert.Contains("(2048 bit)", text);
@@ -102,7 +94,7 @@ namespace Agent.Tests
             try
             {
                 File.WriteAllText("/tmp/local.csr", Run("4", "domain", "www.local.example", "order", "4002", "subject", "/CN=www.local.example")["csr"].ToString());
-                Assert.Contains("(4096 bit)", Shell("openssl req -noout -text -in /tmp/local.csr"));
+                Assert.Contains("(4096 bit)", AgentFixture.Shell("openssl req -noout -text -in /tmp/local.csr"));
             }
             finally
             {
@@ -141,13 +133,13 @@ namespace Agent.Tests
             Run("4", "domain", "www.local.example", "order", "4004", "subject", "/CN=www.local.example");
             File.Delete(Desktop + "/Pelrevo_AI/local/4004.zip");
             Assert.Equal("0", Run("9", "sid", "1", "order", "4004", "certpath", "~/Pelrevo_AI/local/4004.zip")["errorCode"]);
-            Assert.Contains("www_local_example.crt", Shell("unzip -l " + Desktop + "/Pelrevo_AI/local/4004.zip"));
+            Assert.Contains("www_local_example.crt", AgentFixture.Shell("unzip -l " + Desktop + "/Pelrevo_AI/local/4004.zip"));
         }
 
         [Fact]
         public void Commands_11_and_12_read_the_certificates_of_https_hosts()
         {
-            Shell("openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=host.local.example -keyout /tmp/host.key -out /tmp/host.crt 2> /dev/null");
+            AgentFixture.Shell("openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=host.local.example -keyout /tmp/host.key -out /tmp/host.crt 2> /dev/null");
             var servers = new[] { "127.0.0.2", "127.0.0.3" }.Select(ip => Process.Start(new ProcessStartInfo("openssl",
                 "s_server -quiet -www -accept " + ip + ":443 -cert /tmp/host.crt -key /tmp/host.key") { UseShellExecute = false, RedirectStandardOutput = true })).ToList();
             try
