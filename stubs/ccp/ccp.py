@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the vendor's S3 control panel (ccp_url) and certificate server (sasp_url).
-# Not part of the product: it answers the agent as shared/protocol.md describes, on 127.0.0.1 only,
+# Not part of the product: it answers the agent as SSL_Tools and the commands' callers expect, on 127.0.0.1 only,
 # keeps its state in memory, and issues real certificates from a root and an intermediate CA that
 # it makes with openssl when it starts.
 # usage: ccp.py PORT LOGIN PASSWORD BUNDLE_DIR
