@@ -81,16 +81,27 @@ namespace Agent.Tests
         [Fact]
         public void Windows_server_is_added_not_reachable_here_and_removed_from_the_list()
         {
-            agent.ClickMenu("Server", "Add remote server");
-            SSH_Connection_Form dialog = AgentFixture.WaitForm<SSH_Connection_Form>();
-            dialog.Invoke((Action)(() =>
+            int local_iis = IIS_Tools.iis_ver_major["local"];
+            IIS_Tools.iis_ver_major["local"] = 10; //this machine's IIS keeps its version beside the remote server's
+            try
             {
-                dialog.tb_server.Text = "winserver.invalid";
-                ((RadioButton)dialog.Controls.Find("rb_win", true)[0]).Checked = true;
-            }));
-            AgentFixture.Click(dialog, "OK");
-            AgentFixture.Wait(() => Item("winserver.invalid") != null && Item("winserver.invalid").ImageIndex == 0, 30);
-            Assert.Contains("winserver.invalid", File.ReadAllText(Path.Combine(AgentFixture.AppDir, "servers.conf")));
+                agent.ClickMenu("Server", "Add remote server");
+                SSH_Connection_Form dialog = AgentFixture.WaitForm<SSH_Connection_Form>();
+                dialog.Invoke((Action)(() =>
+                {
+                    dialog.tb_server.Text = "winserver.invalid";
+                    ((RadioButton)dialog.Controls.Find("rb_win", true)[0]).Checked = true;
+                }));
+                AgentFixture.Click(dialog, "OK");
+                AgentFixture.Wait(() => Item("winserver.invalid") != null && Item("winserver.invalid").ImageIndex == 0, 30);
+                Assert.Contains("winserver.invalid", File.ReadAllText(Path.Combine(AgentFixture.AppDir, "servers.conf")));
+                Assert.Equal(10, IIS_Tools.iis_ver_major["local"]);
+                Assert.Equal(-1, IIS_Tools.iis_ver_major["winserver.invalid"]);
+            }
+            finally
+            {
+                IIS_Tools.iis_ver_major["local"] = local_iis;
+            }
 
             agent.Form.Invoke((Action)(() =>
             {
@@ -124,12 +135,23 @@ namespace Agent.Tests
 
             byte[] id = Remote_Server_Tools.key_data;
             object pub = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", null);
-            agent.Form.Invoke((Action)(() => agent.MenuItem("File", "Remove SSH keys").PerformClick()));
-            Assert.Null(Remote_Server_Tools.key_data);
-            Assert.Null(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-id", null));
-            Assert.Equal("0", AgentFixture.Run("command=1")["ssh_keys"]);
-
-            Restore(id, pub);
+            string conf = Path.Combine(AgentFixture.AppDir, "servers.conf");
+            string servers = File.ReadAllText(conf);
+            File.AppendAllText(conf, "192.0.2.10 s3test 2222\n"); //a Linux server that has no SSH client yet
+            try
+            {
+                agent.Form.Invoke((Action)(() => agent.MenuItem("File", "Remove SSH keys").PerformClick()));
+                Assert.Null(Remote_Server_Tools.key_data);
+                Assert.Null(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-id", null));
+                Assert.NotNull(Item("192.0.2.10"));
+                Assert.Equal("0", AgentFixture.Run("command=1")["ssh_keys"]);
+            }
+            finally
+            {
+                Restore(id, pub);
+                File.WriteAllText(conf, servers);
+                agent.Form.Invoke((Action)(() => Commands.readServerList()));
+            }
         }
 
         private static void Restore(byte[] id, object pub)
@@ -172,6 +194,16 @@ namespace Agent.Tests
             Assert.Equal("DocumentRoot," + Home + "/www/example,1;SSLCertificateFile," + Home + "/ssl/example.crt,1;SSLCertificateKeyFile," + Home +
                 "/ssl/example.key,1;SSLCertificateChainFile," + Home + "/ssl/chain.crt,1;", answer["list"]);
             Assert.Equal("9", Run("3", "domain", "www.example.com", "binding", "*:8080")["errorCode"]);
+
+            AgentFixture.Shell("groupadd -f s3extra; usermod -aG s3extra s3test; chown root:s3test " + Home + "/www/example; chmod 775 " + Home + "/www/example");
+            try
+            {
+                Assert.StartsWith("DocumentRoot," + Home + "/www/example,1;", Run("3", "domain", "www.example.com", "binding", "*:443")["list"].ToString());
+            }
+            finally
+            {
+                AgentFixture.Shell("chown s3test:s3test " + Home + "/www/example; chmod 755 " + Home + "/www/example");
+            }
         }
 
         [Fact]
@@ -213,6 +245,15 @@ namespace Agent.Tests
             File.WriteAllText("/tmp/chain_first.crt", chain.Substring(0, chain.IndexOf("-----END CERTIFICATE-----") + 25));
             Assert.Contains("Stand-in Intermediate CA", AgentFixture.Shell("openssl x509 -noout -subject -in /tmp/chain_first.crt"));
             Assert.NotEmpty(Directory.GetFiles(Home + "/ssl", "chain.crt.bak_*"));
+
+            Csr("3007");
+            string temp = Home + "/Pelrevo_AI/temp/www.example.com_3007.crt";
+            AgentFixture.Shell("mkdir -p '" + Home + "/ssl/site keys'; chown s3test '" + Home + "/ssl/site keys'");
+            answer = Run("5", "domain", "www.example.com", "cn", "www.example.com", "order", "3007", "sid", "1",
+                "certpath", temp, "keypath", "~/ssl/site keys/example.key");
+            Assert.Equal("0", answer["errorCode"]);
+            Assert.Contains("CN = www.example.com", AgentFixture.Shell("openssl x509 -noout -subject -in " + temp));
+            Assert.True(File.Exists(Home + "/ssl/site keys/example.key"));
         }
 
         [Fact]

@@ -113,6 +113,31 @@ namespace Agent.Tests
             XElement created = bindings.Single(b => (string)b.Attribute("bindingInformation") == "*:8443:");
             Assert.Equal("https", (string)created.Attribute("protocol"));
             Assert.Equal("ABCDEF", (string)created.Attribute("certificateHash"));
+
+            int local_iis = IIS_Tools.iis_ver_major["local"];
+            IIS_Tools.iis_ver_major["local"] = 10; //IIS 10: host name and SNI on a port that is bound already
+            try
+            {
+                Assert.True(IIS_Tools.bind_cert_to_site("Default+Web+Site", "*:443:", hash));
+            }
+            finally
+            {
+                IIS_Tools.iis_ver_major["local"] = local_iis;
+            }
+            created = XDocument.Load(AgentFixture.Windir + "/System32/inetsrv/config/applicationHost.config").Descendants("binding")
+                .Single(b => (string)b.Attribute("bindingInformation") == "*:443:Default+Web+Site");
+            Assert.Equal("1", (string)created.Attribute("sslFlags"));
+        }
+
+        //the local Tomcat's keytool listings: an output larger than the pipe is read whole
+        [Fact]
+        public void Long_output_of_a_local_tool_is_read_without_blocking()
+        {
+            string output = null;
+            var run = new System.Threading.Thread(() => Remote_Server_Tools.execute_shell_command("seq", "1 20000", out output)) { IsBackground = true };
+            run.Start();
+            Assert.True(run.Join(30000), "execute_shell_command returned");
+            Assert.EndsWith("\n20000\n", output);
         }
 
         [Fact]

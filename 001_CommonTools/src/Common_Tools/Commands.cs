@@ -485,7 +485,7 @@ namespace Common_Tools
                                     console.WriteLine("Copy Key to " + resp_map["keypath"]);
                                     if (!keypath.Equals(resp_map["keypath"]))
                                     {
-                                        if (Remote_Server_Tools.ExecuteShellCommand("cp " + keypath + " " + resp_map["keypath"].ToString()) != 0)
+                                        if (Remote_Server_Tools.ExecuteShellCommand("cp " + Remote_Server_Tools.quote_shell_argument(keypath) + " " + Remote_Server_Tools.quote_shell_argument(resp_map["keypath"].ToString().Replace("~", Remote_Server_Tools.user_home))) != 0)
                                         {
                                             return "command=5&errorCode=1&errorMessage=can't+place+key+file";
                                         }
@@ -1072,7 +1072,7 @@ namespace Common_Tools
                     {
                         console.WriteLine("Add to list " + ip);
                         if ((int)Remote_Server_Tools.remote_types[ip] == (int)Remote_Type.Lin &&
-                            !Remote_Server_Tools.SSHclients.ContainsKey(ip))
+                            !Remote_Server_Tools.SSHclients.ContainsKey(ip) && Remote_Server_Tools.key_data != null)
                         {
                             Remote_Server_Tools.SSHclients[ip] =
                                 new Renci.SshNet.SshClient(ip, Convert.ToInt32(ports[ip]), servers[ip].ToString(), new Renci.SshNet.PrivateKeyFile[]

@@ -272,6 +272,7 @@ namespace Common_Tools
             catch (Exception ex)
             {
                 console.WriteLine("RunShellCommand error: " + ex.Message + "\r\n" + command);
+                throw;
             }
             
             return cmd;
@@ -310,7 +311,7 @@ namespace Common_Tools
             }
         }
 
-        private static string quote_shell_argument(string value)
+        public static string quote_shell_argument(string value)
         {
             return "'" + (value ?? "").Replace("'", "'\\''") + "'";
         }
@@ -859,7 +860,7 @@ namespace Common_Tools
                 if (remote_type == Remote_Type.Unix)
                 {
                     int status = 0;
-                    string rights = Remote_Server_Tools.ExecuteShellCommand("stat -c \"%A %U %G\" " + path, ref status);
+                    string rights = Remote_Server_Tools.ExecuteShellCommand("stat -c \"%A %U %G\" " + path, ref status).Trim();
                     if (status != 0)
                         return false;
                     if (rights[0] != 'd')
@@ -873,7 +874,7 @@ namespace Common_Tools
                         return true;
                     if (array[0][5] != 'w')
                         return false;
-                    string[] groups_array = ExecuteShellCommand("groups  " + SSHclient.ConnectionInfo.Username, ref status).Split(' ');
+                    string[] groups_array = ExecuteShellCommand("groups  " + SSHclient.ConnectionInfo.Username, ref status).Trim().Split(' ');
                     if (Array.Exists(groups_array, element => element == array[2]))
                         return true;
                     return false;
@@ -1351,18 +1352,19 @@ namespace Common_Tools
 
         public static int make_file_backup(string file_path)
         {
+            file_path = file_path.Replace("~", user_home);
             string backup_path = file_path + ".bak_" + DateTime.Now.ToString("_yyyyMMdd-HH-mm-ss_");
 
-            if (!check_remote_file_exists(file_path))
+            if (!check_remote_file_exists(quote_shell_argument(file_path)))
                 return 0;
 
-            if (!check_remote_file_writable(file_path))
+            if (!check_remote_file_writable(quote_shell_argument(file_path)))
             {
                 console.WriteLine("File isn't writable");
                 return (-1);
             }
             console.WriteLine("backup " + file_path + " " + backup_path);
-            return ExecuteShellCommand("cp " + file_path + " " + backup_path);
+            return ExecuteShellCommand("cp " + quote_shell_argument(file_path) + " " + quote_shell_argument(backup_path));
         }
 
         public static string get_remote_ssl_md5(string file_path, int file_type, string pass)
@@ -1831,7 +1833,8 @@ namespace Common_Tools
             }
             try
             {
-                Remote_Server_Tools.ExecuteShellCommand("rm " + Remote_Server_Tools.CertTempFile);
+                if (CertSaveFile != CertTempFile)
+                    Remote_Server_Tools.ExecuteShellCommand("rm " + Remote_Server_Tools.CertTempFile);
             }
             catch { };
             return "OK";
@@ -1919,10 +1922,10 @@ namespace Common_Tools
             try
             {
                 Process p = Process.Start(startInfo);
-                p.WaitForExit();
                 StreamReader reader = p.StandardOutput;
                 res = reader.ReadToEnd();
                 reader.Close();
+                p.WaitForExit();
                 int retCode = p.ExitCode;
                 console.WriteLine("retCode = " + retCode + "\r\n\r\n");
                 console.WriteLine(res);

@@ -218,7 +218,7 @@ namespace Common_Tools
         {
             try {
                 if (iis_ver_major.Keys.Contains(host) && iis_ver_major[host] != -1)
-                    return iis_ver;
+                    return iis_ver_major[host];
 
                 RegistryKey regKey;
                 try
@@ -240,11 +240,11 @@ namespace Common_Tools
             catch (Exception e)
             {
                 console.WriteLine("Can't get IIS version. Host: " + host + "\r\n" + e.Message + "\r\n");
-                iis_ver_min = iis_ver = -1;
+                iis_ver_major[host] = iis_ver_minor[host] = -1;
             }
 
-            console.WriteLine(host + " IIS ver " + iis_ver + "." + iis_ver_min);
-            return iis_ver;
+            console.WriteLine(host + " IIS ver " + iis_ver_major[host] + "." + iis_ver_minor[host]);
+            return iis_ver_major[host];
         }
 
         public static string remote_complete_request(string remote_ip, Hashtable map)
@@ -325,7 +325,7 @@ namespace Common_Tools
                     return "errorCode=1&errorMessage=Can't+start+Helper+Service";
                 }
             }
-            svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+            try { svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10)); } catch (System.ServiceProcess.TimeoutException) { }
             if (svc.Status != ServiceControllerStatus.Running)
             {
                 Remote_Server_Tools.console.WriteLine("Can't start Servise. Status: " + svc.Status);
@@ -490,9 +490,9 @@ namespace Common_Tools
                     console.WriteLine("Add new binding ");
                     string binding_str = bind;
                     console.WriteLine(binding_str + " " + iis_ver);
-                    if (iis_ver == 8 && bind.EndsWith(":")) binding_str += domain;
+                    if (iis_ver >= 8 && bind.EndsWith(":")) binding_str += domain;
 
-                    (iis_ver == 8 ? create_v8_binding(webSite, binding_str, certHash) : create_v7_binding(webSite, binding_str, certHash)).Protocol = "https";
+                    (iis_ver >= 8 ? create_v8_binding(webSite, binding_str, certHash) : create_v7_binding(webSite, binding_str, certHash)).Protocol = "https";
                 }
                 console.WriteLine("CommitChanges");
                 serverMgr.CommitChanges();
