@@ -2,7 +2,9 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Agent_App;
 using Common_Tools;
@@ -29,6 +31,29 @@ namespace Agent.Tests
             Assert.Equal("99", answer["command"]);
             Assert.Equal("3", answer["errorCode"]);
             Assert.Equal("unknown command", answer["errorMessage"]);
+        }
+
+        //Service mode: the polling loop that held the command mutex over several requests lets it go to the service
+        [Fact]
+        public void In_service_mode_the_command_mutex_is_released_for_the_service()
+        {
+            AgentFixture.Run("command=14");
+            AgentFixture.Run("command=14");
+            Mutex mutex = (Mutex)typeof(Form1).GetField("mutex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent.Form);
+            bool taken = false;
+            Commands.mode = 1;
+            try
+            {
+                taken = mutex.WaitOne(30000);
+                Assert.True(taken, "the service takes the command mutex");
+            }
+            finally
+            {
+                if (taken)
+                    mutex.ReleaseMutex();
+                Commands.mode = 0;
+            }
+            Assert.Equal("0", AgentFixture.Run("command=14")["errorCode"]);
         }
 
         [Fact]

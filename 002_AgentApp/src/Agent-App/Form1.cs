@@ -240,7 +240,7 @@ namespace Agent_App
                         {
                             try
                             {
-                                has_mutex = mutex.WaitOne(5000,false);
+                                has_mutex = has_mutex || mutex.WaitOne(5000,false);
                                 if (!has_mutex)
                                 {
                                     console.Write(".");
@@ -559,6 +559,8 @@ namespace Agent_App
                     Directory.Delete(extract_path, true);
                 }
                 continue_flag = res ? false : true;
+                if (!res)
+                    return false;
                 string run_args = String.Join(" ",Program.run_args) + " --update";
                 if (res_ser_stop)
                     run_args += " --start_service";
