@@ -325,7 +325,11 @@ namespace Common_Tools
                     return "errorCode=1&errorMessage=Can't+start+Helper+Service";
                 }
             }
-            try { svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10)); } catch (System.ServiceProcess.TimeoutException) { }
+            try {
+                svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+            } catch (System.ServiceProcess.TimeoutException)
+            {
+            }
             if (svc.Status != ServiceControllerStatus.Running)
             {
                 Remote_Server_Tools.console.WriteLine("Can't start Servise. Status: " + svc.Status);
