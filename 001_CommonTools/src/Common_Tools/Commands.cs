@@ -19,7 +19,6 @@ using Microsoft.Win32;
 using System.Linq;
 using System.IO.Compression;
 using System.ServiceProcess;
-using Common_Tools;
 using Microsoft.Web.Administration;
 
 namespace Common_Tools
@@ -137,7 +136,7 @@ namespace Common_Tools
                 {
                     fill_remote_iis_domains(ip, ref domain_details);
                 }
-                else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin && Remote_Server_Tools.SSHclient != null)
+                else if (Remote_Server_Tools.remote_type == Remote_Type.Lin && Remote_Server_Tools.SSHclient != null)
                 {
                     Remote_Server_Tools.fillList(ref domain_details);
                 }
@@ -181,7 +180,7 @@ namespace Common_Tools
                     {
                         fill_remote_iis_domains(ip, ref domain_details);
                     }
-                    else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin && Remote_Server_Tools.SSHclient != null)
+                    else if (Remote_Server_Tools.remote_type == Remote_Type.Lin && Remote_Server_Tools.SSHclient != null)
                     {
                         Remote_Server_Tools.fillList(ref domain_details);
                     }
@@ -201,10 +200,10 @@ namespace Common_Tools
                     console.WriteLine(skey);
                 }
 
-                Dictionary<string, List<string>> point = (Dictionary<string, List<string>>)servers_domains_map[ip];
-                if (point.Keys.Contains(key))
+                Dictionary<string, List<string>> server_domains = (Dictionary<string, List<string>>)servers_domains_map[ip];
+                if (server_domains.Keys.Contains(key))
                 {
-                    List<string> parts = point[key];
+                    List<string> parts = server_domains[key];
 
                     res = "command=3&errorCode=0&list=";
 
@@ -220,8 +219,8 @@ namespace Common_Tools
                 else
                 {
                     res = "command=3&errorCode=9&errorMessage=domain+" + resp_map["domain"] + "+with+binding+" + resp_map["binding"] + "+not+found";
-                    console.WriteLine("IP " + key + " didn't find in the list. Domain details keys count:" + point.Keys.Count);
-                    foreach (string skey in point.Keys)
+                    console.WriteLine("IP " + key + " didn't find in the list. Domain details keys count:" + server_domains.Keys.Count);
+                    foreach (string skey in server_domains.Keys)
                     {
                         console.WriteLine(skey);
                     }
@@ -250,7 +249,7 @@ namespace Common_Tools
                 {
                     csr = IIS_Tools.generateCSR(resp_map);
                 }
-                else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin)
+                else if (Remote_Server_Tools.remote_type == Remote_Type.Lin)
                 {
                     csr = Remote_Server_Tools.generate_csr_on_remote_server(resp_map["subject"].ToString(), resp_map["order"].ToString(), resp_map["domain"].ToString(),
                    resp_map["altNames"] == null ? "" : resp_map["altNames"].ToString());
@@ -329,7 +328,7 @@ namespace Common_Tools
                     {
                         fill_local_domains(ref domain_details);
                     }
-                    else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin)
+                    else if (Remote_Server_Tools.remote_type == Remote_Type.Lin)
                     {
                         Remote_Server_Tools.fillList(ref domain_details);
                     }
@@ -349,14 +348,14 @@ namespace Common_Tools
                 }
                 if (Remote_Server_Tools.isLocalIp)
                 {
-                    if (server_type == Common_Tools.ServerType.Tomcat && iType == Common_Tools.InstallationType.Crt)
+                    if (server_type == ServerType.Tomcat && iType == InstallationType.Crt)
                     {
                         return "command=5&errorCode=3&errorMessage=can't+install+cert+and+key+on+Windows";
                     }
 
                     return completeRequest(resp_map);
                 }
-                else if ((int)Remote_Server_Tools.remote_types[ip] == (int)Remote_Type.Lin)
+                else if (Remote_Server_Tools.remote_types[ip] == Remote_Type.Lin)
                 {
                     console.WriteLine("//// REMOTE SERVER LINUX////");
                     Hashtable certdata = SSL_Tools.PostRequest("&responseType=3&SID=" +
@@ -563,7 +562,7 @@ namespace Common_Tools
                         return "command=7&errorCode=1&errorMessage=Can't+create+dir";
                     }
                     System.IO.File.WriteAllText(d_path + "\\" + resp_map["md5"].ToString().ToUpper() + ".txt", resp_map["sha1"] + "\r\nvendor-ca.example");
-                    return "command=7" + "&errorCode=" + 0;
+                    return "command=7&errorCode=0";
                 }
                 else if (Remote_Server_Tools.remote_types[ip] == Remote_Type.Win)
                 {
@@ -579,7 +578,7 @@ namespace Common_Tools
                     d_path = d_path + "\\" + resp_map["md5"].ToString().ToUpper() + ".txt";
                     console.WriteLine("Connand 7. Remote win path: " + d_path);
                     System.IO.File.WriteAllText(d_path, resp_map["sha1"] + "\r\nvendor-ca.example");
-                    return "command=7" + "&errorCode=" + 0;
+                    return "command=7&errorCode=0";
                 }
 
                 console.WriteLine("Connand 7. Remote lin path: " + d_path + " on " + ip);
@@ -637,7 +636,7 @@ namespace Common_Tools
                         File.WriteAllBytes(@"\\" + resp_map["ip"] + @"\" + certpath.Replace(':', '$'), cert_data);
                         res = "command=9&errorCode=0";
                     }
-                    else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin)
+                    else if (Remote_Server_Tools.remote_type == Remote_Type.Lin)
                     {
                         Remote_Server_Tools.Sftpclient = new Renci.SshNet.SftpClient(Remote_Server_Tools.SSHclient.ConnectionInfo);
                         Remote_Server_Tools.Sftpclient.Connect();
@@ -865,7 +864,7 @@ namespace Common_Tools
                 {
                     if (v.Protocol == "https" || v.Protocol == "http")
                     {
-                        string[] bindingParts = (v.BindingInformation).Split(new char[] { ':' });
+                        string[] bindingParts = v.BindingInformation.Split(new char[] { ':' });
                         if (bindingParts.Length < 3)
                         {
                             console.WriteLine("Ignored unrecognized bindind " + v.BindingInformation);
@@ -916,7 +915,7 @@ namespace Common_Tools
                             v = elem.Attributes["bindingInformation"].Value;
                             if (elem.Attributes["protocol"].Value == "https" || elem.Attributes["protocol"].Value == "http")
                             {
-                                string[] bindingParts = (v).Split(new char[] { ':' });
+                                string[] bindingParts = v.Split(new char[] { ':' });
                                 if (bindingParts.Length < 3)
                                 {
                                     console.WriteLine("Ignored unrecognized bindind " + v);
@@ -958,7 +957,7 @@ namespace Common_Tools
                     {
                         if (v.Protocol == "https" || v.Protocol == "http")
                         {
-                            string[] bindingParts = (v.BindingInformation).Split(new char[] { ':' });
+                            string[] bindingParts = v.BindingInformation.Split(new char[] { ':' });
                             if (bindingParts.Length < 3)
                             {
                                 console.WriteLine("Ignored unrecognized bindind " + v.BindingInformation);
@@ -994,11 +993,11 @@ namespace Common_Tools
             }
 
         }
-        private static void check_server_enabled(object ipp)
+        private static void check_server_enabled(object ip)
         {
             try
             {
-                Remote_Server_Tools.check_server_available(ipp.ToString(), true);
+                Remote_Server_Tools.check_server_available(ip.ToString(), true);
             }
             catch (Exception ex)
             {
@@ -1071,7 +1070,7 @@ namespace Common_Tools
                     if (!Remote_Server_Tools.local_ip_addresses.Contains(ip))
                     {
                         console.WriteLine("Add to list " + ip);
-                        if ((int)Remote_Server_Tools.remote_types[ip] == (int)Remote_Type.Lin &&
+                        if (Remote_Server_Tools.remote_types[ip] == Remote_Type.Lin &&
                             !Remote_Server_Tools.SSHclients.ContainsKey(ip) && Remote_Server_Tools.key_data != null)
                         {
                             Remote_Server_Tools.SSHclients[ip] =
@@ -1084,9 +1083,9 @@ namespace Common_Tools
                     }
                 }
                 console.WriteLine("Start checking servers available");
-                foreach (ListViewItem itt in list.Items)
+                foreach (ListViewItem item in list.Items)
                 {
-                    tasklist.Add(Task.Factory.StartNew(() => check_server_enabled(itt.Text)));
+                    tasklist.Add(Task.Factory.StartNew(() => check_server_enabled(item.Text)));
                 }
                 console.WriteLine("readServerList check servers available. Waiting...");
                 Task.WaitAll(tasklist.ToArray());
@@ -1205,14 +1204,14 @@ namespace Common_Tools
                     {
                         HttpWebRequest req = sender as HttpWebRequest;
 
-                        string cert1 = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
+                        string cert_base64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
                         if (certificates.ContainsKey(req.Host))
                         {
-                            certificates[req.Host] = "-----BEGIN CERTIFICATE-----\n" + cert1 + "\n-----END CERTIFICATE-----";
+                            certificates[req.Host] = "-----BEGIN CERTIFICATE-----\n" + cert_base64 + "\n-----END CERTIFICATE-----";
                         }
                         else if (certificates.ContainsKey(req.Host + ":" + req.RequestUri.Port))
                         {
-                            certificates[req.Host + ":" + req.RequestUri.Port] = "-----BEGIN CERTIFICATE-----\n" + cert1 + "\n-----END CERTIFICATE-----";
+                            certificates[req.Host + ":" + req.RequestUri.Port] = "-----BEGIN CERTIFICATE-----\n" + cert_base64 + "\n-----END CERTIFICATE-----";
                         }
                     }
                 }
@@ -1287,17 +1286,17 @@ namespace Common_Tools
 
                     if (skip_file)
                     {
-                        X509Store store1 = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
-                        store1.Open(OpenFlags.ReadWrite);
-                        X509Certificate2 cert1 = new X509Certificate2(filename,
+                        X509Store ca_store = new X509Store(StoreName.CertificateAuthority, StoreLocation.LocalMachine);
+                        ca_store.Open(OpenFlags.ReadWrite);
+                        X509Certificate2 ca_cert = new X509Certificate2(filename,
                             "", X509KeyStorageFlags.MachineKeySet
                             | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-                        store1.Add(cert1);
-                        store1.Close();
+                        ca_store.Add(ca_cert);
+                        ca_store.Close();
                     }
                 }
 
-                CERTENROLLLib.CX509Enrollment x509Enroll1 =
+                CERTENROLLLib.CX509Enrollment enroll =
                     (CERTENROLLLib.CX509Enrollment)Activator.CreateInstance(
                     Marshal.GetTypeFromCLSID(
                     new Guid("884E2046-217D-11DA-B2A4-000E7BBB2B09")));
@@ -1320,20 +1319,20 @@ namespace Common_Tools
                     if (certCollection.Count > 0)
                     {
                         console.WriteLine("Cert already installed!");
-                        cert2 = certCollection[0] as X509Certificate2;
+                        cert2 = certCollection[0];
                     }
                     else
                     {
                         String certificate_Data = File.ReadAllText(domain_certificate);
                         console.WriteLine("InstallResponse");
-                        x509Enroll1.Initialize(X509CertificateEnrollmentContext.ContextMachine);
-                        x509Enroll1.CertificateFriendlyName = CN;
-                        x509Enroll1.InstallResponse(InstallResponseRestrictionFlags.AllowNoOutstandingRequest, certificate_Data, EncodingType.XCN_CRYPT_STRING_ANY, null);
+                        enroll.Initialize(X509CertificateEnrollmentContext.ContextMachine);
+                        enroll.CertificateFriendlyName = CN;
+                        enroll.InstallResponse(InstallResponseRestrictionFlags.AllowNoOutstandingRequest, certificate_Data, EncodingType.XCN_CRYPT_STRING_ANY, null);
 
-                        X509Certificate2Collection certCollection2 = store.Certificates.Find(X509FindType.FindByThumbprint, hash, false);
-                        if (certCollection2.Count > 0)
+                        X509Certificate2Collection installed = store.Certificates.Find(X509FindType.FindByThumbprint, hash, false);
+                        if (installed.Count > 0)
                         {
-                            cert2 = certCollection2[0];
+                            cert2 = installed[0];
                         }
                         else
                         {
@@ -1419,7 +1418,7 @@ namespace Common_Tools
         public static Mutex CreateCommandsMutex()
         {
             Mutex m = null;
-            Boolean mtxExisted = false;
+            Boolean createdNew = false;
 
             String mutexName = "Global\\PelrevoS3Agent_CommandThread" + SSL_Tools.uid;
 
@@ -1450,9 +1449,9 @@ namespace Common_Tools
                 // Create a Mutex object that represents the system mutex named
                 // according to the previously created MutexSecurity object
                 m = new Mutex(false, mutexName,
-                    out mtxExisted, mSec);
+                    out createdNew, mSec);
 
-                if (mtxExisted)
+                if (createdNew)
                 {
                     console.WriteLine("First command thread! ");
                 }
@@ -1502,7 +1501,7 @@ namespace Common_Tools
                         }
 
                     }
-                    else if ((int)Remote_Server_Tools.remote_type == (int)Remote_Type.Lin)
+                    else if (Remote_Server_Tools.remote_type == Remote_Type.Lin)
                     {
                         if (Remote_Server_Tools.SSHclient == null || !Remote_Server_Tools.SSHclient.IsConnected)
                         {
