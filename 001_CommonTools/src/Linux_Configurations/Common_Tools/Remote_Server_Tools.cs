@@ -148,7 +148,7 @@ namespace Common_Tools
             {
                 try
                 {
-                    user_homes[get_thread_ip()] = (String)value;
+                    user_homes[get_thread_ip()] = value;
                     linux_user_temp_dir = value + "/Pelrevo_AI/";
                 }
                 catch (Exception ex)
@@ -502,8 +502,8 @@ namespace Common_Tools
                 foreach (string search_dir in search_dirs)
                 {
                     console.WriteLine("find " + search_dir + " -path '*/tomcat*/conf/server.xml'");
-                    var cmd7 = RunShellCommand("find " + search_dir + " -path '*/tomcat*/conf/server.xml'");
-                    console.WriteLine(result = cmd7.Result.Trim());
+                    var cmd = RunShellCommand("find " + search_dir + " -path '*/tomcat*/conf/server.xml'");
+                    console.WriteLine(result = cmd.Result.Trim());
                     if (!"".Equals(result))
                     {
                         tomcat_config_paths.AddRange(result.Split(new char[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries));
@@ -519,11 +519,11 @@ namespace Common_Tools
                         console.WriteLine("Local catalina = " + catalina_base);
                     }
                     console.WriteLine("Tomcat config " + tomcat_config_path);
-                    var cmd7 = RunShellCommand("cat " + tomcat_config_path);
-                    string stream = cmd7.Result;
-                    if (!"".Equals(stream))
+                    var cmd = RunShellCommand("cat " + tomcat_config_path);
+                    string server_xml = cmd.Result;
+                    if (!"".Equals(server_xml))
                     {
-                        fill_tomcat_domains(stream, ref domain_details);
+                        fill_tomcat_domains(server_xml, ref domain_details);
                     }
                 }
 
@@ -825,9 +825,9 @@ namespace Common_Tools
             common_ssl_certificate = get_nginx_config_value(input_array, "ssl_certificate");
             common_ssl_certificate_key = get_nginx_config_value(input_array, "ssl_certificate_key");
 
-            foreach (string write in entries)
+            foreach (string entry in entries)
             {
-                parseServerEntry(write, ref domain_details);
+                parseServerEntry(entry, ref domain_details);
             }
         }
 
@@ -954,8 +954,8 @@ namespace Common_Tools
                     {
                         return false;
                     }
-                    string p_port = SSHclients[host].ConnectionInfo.Port.ToString();
-                    console.WriteLine("Checking " + host + " " + p_port);
+                    string port = SSHclients[host].ConnectionInfo.Port.ToString();
+                    console.WriteLine("Checking " + host + " " + port);
                     if (!local_ip_addresses.Contains(host))
                     {
                         SshClient ssh_client = SSHclients[host];
@@ -965,19 +965,19 @@ namespace Common_Tools
                         }
                         if (ssh_client.IsConnected)
                         {
-                            using (var cmdd = ssh_client.CreateCommand("eval echo ~$USER"))
+                            using (var cmd = ssh_client.CreateCommand("eval echo ~$USER"))
                             {
-                                cmdd.Execute();
-                                user_homes[host] = cmdd.Result.Trim();
+                                cmd.Execute();
+                                user_homes[host] = cmd.Result.Trim();
                             }
                             b_res = true;
                             Commands.servers_available[host] = 1;
                             if (osinfo)
                             {
-                                using (var cmdd = ssh_client.CreateCommand("cat /etc/*-release"))
+                                using (var cmd = ssh_client.CreateCommand("cat /etc/*-release"))
                                 {
-                                    cmdd.Execute();
-                                    computer_os_info = Uri.EscapeDataString(cmdd.Result.Trim());
+                                    cmd.Execute();
+                                    computer_os_info = Uri.EscapeDataString(cmd.Result.Trim());
                                 }
                             }
                         }
@@ -1065,8 +1065,8 @@ namespace Common_Tools
                     if (sftpClient.Exists(auth_keys_path))
                     {
                         console.WriteToLog(auth_keys_path + " file exists");
-                        byte[] keywords = sftpClient.ReadAllBytes(auth_keys_path);
-                        int offset = SearchBytes(keywords, key);
+                        byte[] auth_keys = sftpClient.ReadAllBytes(auth_keys_path);
+                        int offset = SearchBytes(auth_keys, key);
                         if (offset != (-1))
                         {
                             console.WriteToLog("Public key exists.");
@@ -1194,8 +1194,8 @@ namespace Common_Tools
                     }
                     command += " -reqexts PelrevoAI -config <(cat " + config_path + " <(printf '[PelrevoAI]\\nsubjectAltName=%s' " + quote_shell_argument(alt) + "))";
                 }
-                var cmd2 = ExecuteShellCommand(command);
-                if (cmd2 != 0)
+                var status = ExecuteShellCommand(command);
+                if (status != 0)
                 {
                     console.WriteLine("We have some errors while creating CSR file.\r\n" + command);
                 }
@@ -1205,9 +1205,9 @@ namespace Common_Tools
                     return "";
                 }
                 console.WriteLine("Files was placed to " + working_dir + domainName);
-                SshCommand cmd3 = RunShellCommand("cat " + working_dir + domainName + ".csr" + order + "_temp");
-                if (cmd3.ExitStatus == 0)
-                    res = cmd3.Result;
+                SshCommand cmd = RunShellCommand("cat " + working_dir + domainName + ".csr" + order + "_temp");
+                if (cmd.ExitStatus == 0)
+                    res = cmd.Result;
                 console.WriteLine(res);
             }
             catch (Exception ex)
@@ -1612,7 +1612,7 @@ namespace Common_Tools
             {
                 console.WriteLine(file + " " + File.GetCreationTime(file));
             }
-            Array.Sort(cert_files, delegate(string x, string y) { return DateTime.Compare(File.GetCreationTime(x.ToString()), File.GetCreationTime(y.ToString())); });
+            Array.Sort(cert_files, delegate(string x, string y) { return DateTime.Compare(File.GetCreationTime(x), File.GetCreationTime(y)); });
             console.WriteLine(File.GetCreationTime(cert_files[0]));
             byte[] a1 = File.ReadAllBytes(cert_files[0]);
             console.WriteLine(File.GetCreationTime(cert_files[1]));
@@ -1705,8 +1705,8 @@ namespace Common_Tools
                 dest_alias = install_server_attributes["cn"];
             }
             string command = "openssl pkcs12 -export -in " + CertTempFile + " -inkey " + KeyFile + " -password pass:" + quote_shell_argument(keystorePass) + " -name " + quote_shell_argument(dest_alias) + " > temp.p12";
-            string a = Remote_Server_Tools.ExecuteShellCommand(command, ref status);
-            console.WriteLine(a);
+            string output = Remote_Server_Tools.ExecuteShellCommand(command, ref status);
+            console.WriteLine(output);
             if (status != 0)
             {
                 return 1;
@@ -1904,8 +1904,8 @@ namespace Common_Tools
 
         private static bool execute_shell_command(string command)
         {
-            string a = "";
-            return execute_shell_command(keytool_path, command, out a);
+            string output = "";
+            return execute_shell_command(keytool_path, command, out output);
         }
         public static bool execute_shell_command(string path, string command, out string res)
         {
@@ -2037,8 +2037,8 @@ namespace Common_Tools
 
                         if (serviceImagePath.Contains('"'))
                         {
-                            var regErrors = new Regex("\\\"(.*?)\\\"");
-                            Match m = regErrors.Match(serviceImagePath);
+                            var quoted_path = new Regex("\\\"(.*?)\\\"");
+                            Match m = quoted_path.Match(serviceImagePath);
                             if (m.Success)
                             {
                                 serviceImagePath = m.Groups[1].Value;
