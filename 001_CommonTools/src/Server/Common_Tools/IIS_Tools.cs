@@ -270,7 +270,7 @@ namespace Common_Tools
             List<XElement> list = new List<XElement>();
             foreach (string key in map.Keys)
             {
-                list.Add(new XElement((XName)key, map[key]));
+                list.Add(new XElement(key, map[key]));
             }
             return new XElement("root", list.ToArray());
         }
@@ -428,10 +428,10 @@ namespace Common_Tools
                     CERTENROLLLib.CAlternativeName altname = null;
                     CERTENROLLLib.CAlternativeNames altnames = new CERTENROLLLib.CAlternativeNames();
                     CERTENROLLLib.CX509ExtensionAlternativeNames ext = new CERTENROLLLib.CX509ExtensionAlternativeNames();
-                    foreach (String i2 in alt) {
-                        if (i2.Length == 0) { continue; }
+                    foreach (String dns_name in alt) {
+                        if (dns_name.Length == 0) { continue; }
                         altname = new CERTENROLLLib.CAlternativeName();
-                        altname.InitializeFromString(CERTENROLLLib.AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME, i2);
+                        altname.InitializeFromString(CERTENROLLLib.AlternativeNameType.XCN_CERT_ALT_NAME_DNS_NAME, dns_name);
                         altnames.Add(altname);
                     }
                     if(altnames.Count != 0)
@@ -451,14 +451,14 @@ namespace Common_Tools
             return csr_ret;
         }
 
-        public static bool bind_cert_to_site(string domain, string bind, string CID)
+        public static bool bind_cert_to_site(string domain, string bind, string thumbprint)
         {
-            X509Store xs = Others.getX509Store("My");
-            xs.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-            console.WriteLine("Find in store: " + CID);
-            var Cert = xs.Certificates.Find(X509FindType.FindByThumbprint, CID, false)[0];
-            console.WriteLine("-------------" + Cert.Thumbprint + " " + Cert.HasPrivateKey);
-            return bind_cert_to_site(domain, bind, Cert.GetCertHash());
+            X509Store store = Others.getX509Store("My");
+            store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
+            console.WriteLine("Find in store: " + thumbprint);
+            var cert = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)[0];
+            console.WriteLine("-------------" + cert.Thumbprint + " " + cert.HasPrivateKey);
+            return bind_cert_to_site(domain, bind, cert.GetCertHash());
         }
 
         public static bool bind_cert_to_site(string domain, string bind, byte[] certHash)
@@ -472,13 +472,13 @@ namespace Common_Tools
 
                 console.WriteLine("Site Exisis " + domain + " " + webSite.Name);
                 Binding https_binding = null;
-                foreach (Binding B in webSite.Bindings)
+                foreach (Binding binding in webSite.Bindings)
                 {
-                    if (B.Protocol == "https")
+                    if (binding.Protocol == "https")
                     {
-                        if (bind.Equals(B.BindingInformation)) {
-                            console.WriteLine("Find: " + B.BindingInformation);
-                            https_binding = B;
+                        if (bind.Equals(binding.BindingInformation)) {
+                            console.WriteLine("Find: " + binding.BindingInformation);
+                            https_binding = binding;
                             break;
                         }
                     }
