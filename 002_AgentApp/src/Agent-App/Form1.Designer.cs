@@ -318,7 +318,7 @@ namespace Agent_App
             this.updateAgentToolStripMenuItem.Size = new System.Drawing.Size(160, 22);
             this.updateAgentToolStripMenuItem.Text = "Update Agent";
             this.updateAgentToolStripMenuItem.Visible = false;
-            this.updateAgentToolStripMenuItem.Click += new System.EventHandler(this.testToolStripMenuItem_Click);
+            this.updateAgentToolStripMenuItem.Click += new System.EventHandler(this.updateAgentToolStripMenuItem_Click);
             // 
             // toolStripSeparator1
             // 

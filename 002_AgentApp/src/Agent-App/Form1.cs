@@ -42,7 +42,6 @@ namespace Agent_App
             try
             {
                 InitializeComponent();
-                ComponentResourceManager resources = new ComponentResourceManager(typeof(Form1));
 
                 //make rounded corners of form
                 Region = Program.CreateRegion(Width, Height, 5);
@@ -68,7 +67,7 @@ namespace Agent_App
 
                 Commands.getLocalIp();
 
-                string ver = IIS_Tools.get_IIS_ver() + "." + IIS_Tools.iis_ver_min;//init IIS_ver
+                IIS_Tools.get_IIS_ver();//init IIS_ver
 
                 Remote_Server_Tools.user_homes[Remote_Server_Tools.local_ip_addresses[0]] = desktop;
             }
@@ -220,7 +219,7 @@ namespace Agent_App
 
         private void ccp_process()
         {
-            int max = 1;
+            int try_number = 1;
             bool has_mutex=false;
             mutex = Commands.CreateCommandsMutex();
             try
@@ -265,7 +264,7 @@ namespace Agent_App
                                 console.Write(mex.Message);
                                 continue;
                             }
-                            console.WriteLine("try# " + max++);
+                            console.WriteLine("try# " + try_number++);
 
                             res_map = SSL_Tools.PostRequest("", SSL_Tools.ccp_url + "/ws/commandrequest");
 
@@ -360,7 +359,7 @@ namespace Agent_App
                     result = Commands.command5(parms_map);
                     break;
                 case "7":
-                    result = Commands.command7((parms_map));
+                    result = Commands.command7(parms_map);
                     break;
                 case "8":
                     result = Commands.command8(parms_map);
@@ -475,14 +474,11 @@ namespace Agent_App
             request.Method = "POST";
             request.Timeout = 1000;
             HttpWebResponse response_http = null;
-            Hashtable resp_map = new Hashtable();
 
             bool res = true;
-            bool res_ser_stop = false;
+            bool service_stopped = false;
             try
             {
-                resp_map["errorCode"] = "-1";
-
                 if (post_data.StartsWith("&"))
                 {
                     post_data = post_data.Remove(0, 1);
@@ -515,7 +511,7 @@ namespace Agent_App
 
                 if (service!=null && service.Status != ServiceControllerStatus.Stopped)
                 {
-                    res_ser_stop = true;
+                    service_stopped = true;
                     stopToolStripMenuItem_Click(null, null);
                 }
 
@@ -558,11 +554,11 @@ namespace Agent_App
                 {
                     Directory.Delete(extract_path, true);
                 }
-                continue_flag = res ? false : true;
+                continue_flag = !res;
                 if (!res)
                     return false;
                 string run_args = String.Join(" ",Program.run_args) + " --update";
-                if (res_ser_stop)
+                if (service_stopped)
                     run_args += " --start_service";
                 console.WriteLine(Assembly.GetEntryAssembly().Location + " " + run_args);
                 Process new_p = Process.Start(Assembly.GetEntryAssembly().Location, run_args);
@@ -617,32 +613,32 @@ namespace Agent_App
                 var text = File.ReadAllText(path);
 
                 var server_block_re = new Regex(@"<server (?<ip>[\w\s-\.]*)>(?<lines>[\w\s-\W\S]*?[\s*[^#]]*)</server>", RegexOptions.IgnoreCase);
-                var sever_matches = server_block_re.Matches(text);
-                if (sever_matches.Count == 0)
+                var server_matches = server_block_re.Matches(text);
+                if (server_matches.Count == 0)
                     return;
                 
                 var newline = new char[] { '\n', '\r' };
                 string[] lines;
 
-                foreach (Match ser_ip in sever_matches)
+                foreach (Match server_block in server_matches)
                 {
-                    lines = ser_ip.Groups["lines"].Value.Split(newline, StringSplitOptions.RemoveEmptyEntries);
+                    lines = server_block.Groups["lines"].Value.Split(newline, StringSplitOptions.RemoveEmptyEntries);
                     lines = Array.FindAll<string>(lines, Remote_Server_Tools.IsNotComment);
                     if (lines.Length == 0)
                         continue;
-                    Remote_Server_Tools.server_alt_path.Add(ser_ip.Groups["ip"].Value,new string[2]);
-                    Match sub_domain_path;
-                    foreach (string n in lines)
+                    Remote_Server_Tools.server_alt_path.Add(server_block.Groups["ip"].Value,new string[2]);
+                    Match path_match;
+                    foreach (string line in lines)
                     {
-                        if ("".Equals(n.Trim()))
+                        if ("".Equals(line.Trim()))
                             continue;
-                        sub_domain_path = Regex.Match(n, @"ApachePath\s+([\/_""a-z0-9\.-~]+)", RegexOptions.IgnoreCase);
-                        if (sub_domain_path.Groups.Count==2)
-                            Remote_Server_Tools.server_alt_path[ser_ip.Groups["ip"].Value][0] = sub_domain_path.Groups[1].Value.Trim(new char[] { '"' }).TrimEnd(new char[] { '/' });
+                        path_match = Regex.Match(line, @"ApachePath\s+([\/_""a-z0-9\.-~]+)", RegexOptions.IgnoreCase);
+                        if (path_match.Groups.Count==2)
+                            Remote_Server_Tools.server_alt_path[server_block.Groups["ip"].Value][0] = path_match.Groups[1].Value.Trim(new char[] { '"' }).TrimEnd(new char[] { '/' });
 
-                        sub_domain_path = Regex.Match(n, @"NginxPath\s+([\/_""a-z0-9\.-~]+)", RegexOptions.IgnoreCase);
-                        if (sub_domain_path.Groups.Count == 2)
-                            Remote_Server_Tools.server_alt_path[ser_ip.Groups["ip"].Value][1] = sub_domain_path.Groups[1].Value.Trim(new char[] { '"' }).TrimEnd(new char[] { '/' });
+                        path_match = Regex.Match(line, @"NginxPath\s+([\/_""a-z0-9\.-~]+)", RegexOptions.IgnoreCase);
+                        if (path_match.Groups.Count == 2)
+                            Remote_Server_Tools.server_alt_path[server_block.Groups["ip"].Value][1] = path_match.Groups[1].Value.Trim(new char[] { '"' }).TrimEnd(new char[] { '/' });
                             
                     }
                 }
@@ -830,9 +826,9 @@ namespace Agent_App
         {
             try
             {
-                Key_generation_type dialogResult = new Key_generation_type();
+                Key_generation_type key_generation_type = new Key_generation_type();
                 byte[] public_key = null;
-                switch (dialogResult.ShowDialog())
+                switch (key_generation_type.ShowDialog())
                 {
                     case DialogResult.Yes:
                         console.WriteToLog("Set SSH keys from files");
@@ -880,8 +876,8 @@ namespace Agent_App
                         Hashtable res_map = SSL_Tools.PostRequest("", SSL_Tools.ccp_url + "/ws/keygen");
                         if (!"0".Equals(res_map["errorCode"]))
                         {
-                            string errorMessage_ = res_map["errorMessage"].ToString().Replace('+', ' ');
-                            console.WriteLine(errorMessage_);
+                            string errorMessage = res_map["errorMessage"].ToString().Replace('+', ' ');
+                            console.WriteLine(errorMessage);
                             return;
                         }
 
@@ -989,14 +985,14 @@ namespace Agent_App
             Commands.readServerList();
         }
 
-        private void testToolStripMenuItem_Click(object sender, EventArgs e)
+        private void updateAgentToolStripMenuItem_Click(object sender, EventArgs e)
         {
             update_agent();
         }
 
         private void AppMode_Click(object sender, EventArgs e)
         {
-            Commands.mode = (sender.Equals(AppMode)) ? (short)0 : (short)1;
+            Commands.mode = sender.Equals(AppMode) ? 0 : 1;
             if (Commands.mode == 1)
             {
                 mutex.Close();
@@ -1043,7 +1039,7 @@ namespace Agent_App
             }
 
             ServiceInstall ser_inst = new ServiceInstall();
-            ser_inst.tb_user.Text = Environment.UserName.ToString();
+            ser_inst.tb_user.Text = Environment.UserName;
             if (ser_inst.ShowDialog() != DialogResult.OK)
                 return;
 
