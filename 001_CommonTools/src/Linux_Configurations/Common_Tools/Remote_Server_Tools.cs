@@ -105,16 +105,16 @@ namespace Common_Tools
         public static Object list_lock = new object();
         public static int cur_command_num = 100;
 
-        private static Myconsole Console = null;
+        private static Myconsole console_form = null;
         public static Myconsole console
         {
             get
             {
-                return Console;
+                return console_form;
             }
             set
             {
-                Console = value;
+                console_form = value;
                 Commands.console = IIS_Tools.console = value;
             }
         }
@@ -1418,15 +1418,15 @@ namespace Common_Tools
             string[] specials = new[] { "port", "sslenabled", "address", "hostname", "defaultsslhostconfigname", "keystorefile", "certificatekeystorefile", "certificatekeyalias", 
                 "certificatekeystorepassword", "keystorepass", "certificatekeypassword", "sslcertificatefile", "certificatefile", "certificatechainfile", "sslcertificatechainfile", "sslcertificatekeyfile",
                 "certificatekeyfile", "certificatekeystoretype" };
-            var e = new Dictionary<string, string>(attributes);
+            var parent_attributes = new Dictionary<string, string>(attributes);
             if (el.Attributes != null)
             {
-                foreach (XmlAttribute atrs in el.Attributes)
+                foreach (XmlAttribute attribute in el.Attributes)
                 {
                     try
                     {
-                        if (specials.First(x => x.Equals(atrs.Name.ToLower())) != null)
-                            attributes.Add(atrs.Name.ToLower(), atrs.Value);
+                        if (specials.First(x => x.Equals(attribute.Name.ToLower())) != null)
+                            attributes.Add(attribute.Name.ToLower(), attribute.Value);
                     }
                     catch { };
                 }
@@ -1512,7 +1512,7 @@ namespace Common_Tools
                 {
                     domain_extra_info[res] = new List<Object> { "tomcat", new Dictionary<string, string>(attributes) };
                 }
-                attributes = new Dictionary<string, string>(e);
+                attributes = new Dictionary<string, string>(parent_attributes);
             }
         }
 
@@ -2001,13 +2001,13 @@ namespace Common_Tools
                 if (m.Success)
                 {
                     src_alias = m.Groups["alias"].Value;
-                    Console.WriteLine("+++++ " + m.Groups["alias"].Value);
+                    console.WriteLine("+++++ " + m.Groups["alias"].Value);
                 }
                 foreach (string line in out_res.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (line.Contains("Alias name:"))
                     {
-                        Console.WriteLine("!!!!!!!!!!!!" + line);
+                        console.WriteLine("!!!!!!!!!!!!" + line);
                     }
                 }
                 if (File.Exists(store))
