@@ -60,6 +60,12 @@ http {
         ssl_certificate $home/ssl/shop.crt;
         ssl_certificate_key $home/ssl/shop.key;
     }
+    server {
+        listen 443 ssl;
+        server_name blog.example.com;
+        server_name www.blog.example.com;
+        root $home/www/shop;
+    }
 }
 CONF
 

@@ -766,8 +766,10 @@ namespace Common_Tools
                     req.UserAgent = "Win_S3_Agent_v" + agent_ver;
                     req.ContentType = "application/x-www-form-urlencoded";
 
-                    var reader = new StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream());
-                    string response = reader.ReadToEnd();//make sure you read the response so it goes to validate in the delegate, we don't actually care what that result is
+                    using (var reader = new StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream()))
+                    {
+                        string response = reader.ReadToEnd();//make sure you read the response so it goes to validate in the delegate, we don't actually care what that result is
+                    }
 
 
                 }
@@ -853,7 +855,8 @@ namespace Common_Tools
             string path = "";
             if (!IIS_Tools.iis_mgr_installed) return;
 
-            foreach (Microsoft.Web.Administration.Site site in new ServerManager().Sites)
+            using (ServerManager serverMgr = new ServerManager())
+            foreach (Microsoft.Web.Administration.Site site in serverMgr.Sites)
             {
                 if (site != null)
                     path = site.Applications["/"].VirtualDirectories["/"].PhysicalPath;
@@ -947,6 +950,7 @@ namespace Common_Tools
             {
                 ServerManager mgr = ServerManager.OpenRemote(server);
                 console.WriteLine("Connected. Reading sites info...");
+                using (mgr)
                 foreach (Microsoft.Web.Administration.Site site in mgr.Sites)
                 {
                     if (site != null)
@@ -1183,8 +1187,10 @@ namespace Common_Tools
                 req.UserAgent = "Win_S3_Agent_v" + agent_ver;
                 req.ContentType = "application/x-www-form-urlencoded";
 
-                var reader = new StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream());
-                string response = reader.ReadToEnd();//make sure you read the response so it goes to validate in the delegate, we don't actually care what that result is
+                using (var reader = new StreamReader(((HttpWebResponse)req.GetResponse()).GetResponseStream()))
+                {
+                    string response = reader.ReadToEnd();//make sure you read the response so it goes to validate in the delegate, we don't actually care what that result is
+                }
                 console.WriteLine("getCert " + ip + " passed");
             }
             catch (Exception ex)
@@ -1245,7 +1251,7 @@ namespace Common_Tools
                  SSL_Tools.sasp_url + "/products/download/AIApiGetCertificate");
             if (!"0".Equals(certdata["errorCode"]))
             {
-                string errorMessage = certdata["errorMessage"].ToString().Replace('+', ' ');
+                string errorMessage = Convert.ToString(certdata["errorMessage"]).Replace('+', ' ');
                 console.WriteLine(errorMessage);
                 return "command=5&errorCode=" + certdata["errorCode"] + (certdata.ContainsKey("errorMessage") ? "&errorMessage=" + certdata["errorMessage"] : "");
             }
@@ -1378,21 +1384,21 @@ namespace Common_Tools
                 catch (Exception ex)
                 {
                     console.WriteLine("InstallResponse error: " + ex.Message);
-                    store.Close();
-                    Directory.Delete(tmp_dir, true);
-                    File.Delete(pkiPath);
                     string message = ex.Message.Contains("A certificate chain could not be built to a trusted root authority.") ? ex.Message.Replace(" ", "+") : "Certificate+installation+error.";
                     return "command=5&errorCode=1&errorMessage="+message;
                 }
-                try
+                finally
                 {
-                    store.Close();
-                    Directory.Delete(tmp_dir, true);
-                    File.Delete(pkiPath);
-                }
-                catch (Exception ex)
-                {
-                    console.WriteLine(ex.Message);
+                    try
+                    {
+                        store.Close();
+                        Directory.Delete(tmp_dir, true);
+                        File.Delete(pkiPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        console.WriteLine(ex.Message);
+                    }
                 }
 
             }

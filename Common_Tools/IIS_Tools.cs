@@ -149,18 +149,20 @@ namespace Common_Tools
             console.Write("isPortBinded " + ip + ":" + port + " ");
             if (!iis_mgr_installed) return null;
 
-            ServerManager serverMgr = getServerManager();
-            if (serverMgr == null) return null;
-
-            foreach (Site s in serverMgr.Sites)
+            using (ServerManager serverMgr = getServerManager())
             {
-                foreach (Binding b in s.Bindings)
+                if (serverMgr == null) return null;
+
+                foreach (Site s in serverMgr.Sites)
                 {
-                    if ( b.Protocol == "https" && b.BindingInformation.IndexOf(ip + ":" + port + ":") != -1)
+                    foreach (Binding b in s.Bindings)
                     {
-                            if (b.CertificateHash == null) { console.WriteLine("isPortBinded FALSE"); return null; }
-                            console.WriteLine("TRUE");
-                            return Regex.Replace(BitConverter.ToString(b.CertificateHash), "-", String.Empty);
+                        if ( b.Protocol == "https" && b.BindingInformation.IndexOf(ip + ":" + port + ":") != -1)
+                        {
+                                if (b.CertificateHash == null) { console.WriteLine("isPortBinded FALSE"); return null; }
+                                console.WriteLine("TRUE");
+                                return Regex.Replace(BitConverter.ToString(b.CertificateHash), "-", String.Empty);
+                        }
                     }
                 }
             }
@@ -187,21 +189,20 @@ namespace Common_Tools
                     if (iis_ver_major.Keys.Contains(Remote_Server_Tools.remoteMachineName) && iis_ver_major[Remote_Server_Tools.remoteMachineName] != -1)
                         return iis_ver;
 
-                    RegistryKey regKey;
                     try
                     {
-                        regKey = RegistryKey
-                            .OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + Remote_Server_Tools.remoteMachineName)
-                            .OpenSubKey(@"SOFTWARE\Microsoft\InetStp");
-                        iis_ver = (int)regKey.GetValue("MajorVersion", -1);
-                        iis_ver_min = (int)regKey.GetValue("MinorVersion", -1);
+                        using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + Remote_Server_Tools.remoteMachineName))
+                        using (RegistryKey regKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                        {
+                            iis_ver = (int)regKey.GetValue("MajorVersion", -1);
+                            iis_ver_min = (int)regKey.GetValue("MinorVersion", -1);
+                        }
                     } catch (IOException e)
                     {
                         console.WriteLine(e.GetType().Name + " : " + e.Message);
                         iis_ver_min = iis_ver = -1;
                         return -1;
                     }
-                    regKey.Close();
                 } else {
                     iis_ver_min = iis_ver = -1;
                 }
@@ -220,14 +221,14 @@ namespace Common_Tools
                 if (iis_ver_major.Keys.Contains(host) && iis_ver_major[host] != -1)
                     return iis_ver_major[host];
 
-                RegistryKey regKey;
                 try
                 {
-                    regKey = RegistryKey
-                        .OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host)
-                        .OpenSubKey(@"SOFTWARE\Microsoft\InetStp");
-                    iis_ver_major[host] = (int)regKey.GetValue("MajorVersion", -1);
-                    iis_ver_minor[host] = (int)regKey.GetValue("MinorVersion", -1);
+                    using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host))
+                    using (RegistryKey regKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                    {
+                        iis_ver_major[host] = (int)regKey.GetValue("MajorVersion", -1);
+                        iis_ver_minor[host] = (int)regKey.GetValue("MinorVersion", -1);
+                    }
                 }
                 catch (IOException e)
                 {
@@ -235,7 +236,6 @@ namespace Common_Tools
                     iis_ver_major[host] = iis_ver_minor[host] = -1;
                     return -1;
                 }
-                regKey.Close();
             }
             catch (Exception e)
             {
@@ -313,63 +313,69 @@ namespace Common_Tools
                 Remote_Server_Tools.console.WriteLine(e.GetType() + ": " + e.Message);
                 return "errorCode=1&errorMessage=Can't+find+Helper+Service";
             }
-            Remote_Server_Tools.console.WriteLine("Is Service running...");
-            if (svc.Status != ServiceControllerStatus.Running)
+            using (svc)
             {
-                try {
-                    Remote_Server_Tools.console.WriteLine("Start Service...");
-                    svc.Start();
-                } catch (Exception e)
+                Remote_Server_Tools.console.WriteLine("Is Service running...");
+                if (svc.Status != ServiceControllerStatus.Running)
                 {
-                    Remote_Server_Tools.console.WriteLine(e.GetType() + ": " + e.Message);
+                    try {
+                        Remote_Server_Tools.console.WriteLine("Start Service...");
+                        svc.Start();
+                    } catch (Exception e)
+                    {
+                        Remote_Server_Tools.console.WriteLine(e.GetType() + ": " + e.Message);
+                        return "errorCode=1&errorMessage=Can't+start+Helper+Service";
+                    }
+                }
+                try {
+                    svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+                } catch (System.ServiceProcess.TimeoutException)
+                {
+                }
+                if (svc.Status != ServiceControllerStatus.Running)
+                {
+                    Remote_Server_Tools.console.WriteLine("Can't start Servise. Status: " + svc.Status);
                     return "errorCode=1&errorMessage=Can't+start+Helper+Service";
                 }
-            }
-            try {
-                svc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-            } catch (System.ServiceProcess.TimeoutException)
-            {
-            }
-            if (svc.Status != ServiceControllerStatus.Running)
-            {
-                Remote_Server_Tools.console.WriteLine("Can't start Servise. Status: " + svc.Status);
-                return "errorCode=1&errorMessage=Can't+start+Helper+Service";
-            }
-            try { 
-                using (var key = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + remote_ip).OpenSubKey(@"System\CurrentControlSet\Services\Pelrevo S3 Helper"))
-                {
-                    Remote_Server_Tools.console.WriteLine(remote_ip + ". Registry key exisis " + (key != null));
-                    if (key == null)
-                        return "errorCode=100&errorMessage=Can't+find+service+config+file";
-                    var path = key.GetValue("ImagePath").ToString();
-                    path = Path.GetDirectoryName(path);
-                    path = @"\\" + remote_ip + @"\" + path.Replace(':', '$') + @"\" + "temp.conf";
-                    Remote_Server_Tools.console.WriteLine(path);
-                    key.Close();
-
-                    File.WriteAllText(path, xml.ToString());
-
-                    svc.ExecuteCommand((int)command);
-                }
-                using (FileSystemWatcher watcher = new FileSystemWatcher())
-                {
-                    watcher.Filter = (cur_command_num++) + ".txt";
-                    watcher.Path = local_dir;
-                    WaitForChangedResult result = watcher.WaitForChanged(WatcherChangeTypes.Created | WatcherChangeTypes.Changed, 10000);
-                    if (result.TimedOut)
+                try { 
+                    using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + remote_ip))
+                    using (var key = baseKey.OpenSubKey(@"System\CurrentControlSet\Services\Pelrevo S3 Helper"))
                     {
-                        Remote_Server_Tools.console.WriteLine("Command timeout! :(");
-                        return "errorCode=1&errorMessage=Helper+Service+command+timeout";
+                        Remote_Server_Tools.console.WriteLine(remote_ip + ". Registry key exisis " + (key != null));
+                        if (key == null)
+                            return "errorCode=100&errorMessage=Can't+find+service+config+file";
+                        var path = key.GetValue("ImagePath").ToString();
+                        path = Path.GetDirectoryName(path);
+                        path = @"\\" + remote_ip + @"\" + path.Replace(':', '$') + @"\" + "temp.conf";
+                        Remote_Server_Tools.console.WriteLine(path);
+                        key.Close();
+
+                        File.WriteAllText(path, xml.ToString());
+
+                        svc.ExecuteCommand((int)command);
                     }
-                    Remote_Server_Tools.console.WriteLine("Response: " + result.Name);
-                    System.Threading.Thread.Sleep(1000);
-                    resp = File.ReadAllText(watcher.Path + "\\" + result.Name);
-                    File.Delete(watcher.Path + "\\" + result.Name);
+                    using (FileSystemWatcher watcher = new FileSystemWatcher())
+                    {
+                        watcher.Filter = (cur_command_num++) + ".txt";
+                        watcher.Path = local_dir;
+                        //the service may have written its response before the watcher started
+                        WaitForChangedResult result = File.Exists(watcher.Path + "\\" + watcher.Filter) ? new WaitForChangedResult() { Name = watcher.Filter } :
+                            watcher.WaitForChanged(WatcherChangeTypes.Created | WatcherChangeTypes.Changed, 10000);
+                        if (result.TimedOut)
+                        {
+                            Remote_Server_Tools.console.WriteLine("Command timeout! :(");
+                            return "errorCode=1&errorMessage=Helper+Service+command+timeout";
+                        }
+                        Remote_Server_Tools.console.WriteLine("Response: " + result.Name);
+                        System.Threading.Thread.Sleep(1000);
+                        resp = File.ReadAllText(watcher.Path + "\\" + result.Name);
+                        File.Delete(watcher.Path + "\\" + result.Name);
+                    }
+                    svc.Stop();
+                } catch (Exception e)
+                {
+                    Remote_Server_Tools.console.WriteLine(e.Message);
                 }
-                svc.Stop();
-            } catch (Exception e)
-            {
-                Remote_Server_Tools.console.WriteLine(e.Message);
             }
             return resp;
         }
@@ -456,7 +462,11 @@ namespace Common_Tools
             X509Store store = Others.getX509Store("My");
             store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
             console.WriteLine("Find in store: " + thumbprint);
-            var cert = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false)[0];
+            var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+            store.Close();
+            if (found.Count == 0)
+                return false;
+            var cert = found[0];
             console.WriteLine("-------------" + cert.Thumbprint + " " + cert.HasPrivateKey);
             return bind_cert_to_site(domain, bind, cert.GetCertHash());
         }
@@ -506,6 +516,10 @@ namespace Common_Tools
             {
                 console.WriteLine(e.Message);
                 return false;
+            }
+            finally
+            {
+                serverMgr.Dispose();
             }
             return true;
         }

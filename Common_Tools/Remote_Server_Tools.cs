@@ -653,7 +653,7 @@ namespace Common_Tools
                     if (aliases.Length > 1)
                         optional_server_alias = aliases[1];
                 }
-                if (optional_server_alias == null && input_array.Length > 1)
+                if ("".Equals(optional_server_alias) && input_array.Length > 1)
                     optional_server_alias = input_array[1].Replace("server_name", "").Trim().Trim(new char[] { ';' });
 
 
@@ -909,7 +909,8 @@ namespace Common_Tools
                 b_res = true;
                 try
                 {
-                    using (RegistryKey regKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host).OpenSubKey(@"System\CurrentControlSet\Services\Pelrevo S3 Helper"))
+                    using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host))
+                    using (RegistryKey regKey = baseKey.OpenSubKey(@"System\CurrentControlSet\Services\Pelrevo S3 Helper"))
                     {
                         if (regKey == null)
                             error_Message = "Remote Windows. Helper service not found.";
@@ -921,7 +922,8 @@ namespace Common_Tools
                     }
                     if (!computer_info.Contains(host))
                     {
-                        using (RegistryKey regKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host).OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                        using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "\\\\" + host))
+                        using (RegistryKey regKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                         {
                             if (regKey != null)
                             {
@@ -1035,11 +1037,13 @@ namespace Common_Tools
         {
             console.WriteLine("SSH copy id");
             var result = false;
+            SftpClient sftpClient = null;
+            SshClient sshClient = null;
             try
             {
                 console.WriteLine("Connecting to host " + host);
-                var sftpClient = new SftpClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
-                var sshClient = new SshClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
+                sftpClient = new SftpClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
+                sshClient = new SshClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
                 sshClient.Connect();
                 console.WriteLine("ssh connected");
                 sftpClient.Connect(); console.WriteLine("sftp connected");
@@ -1056,6 +1060,7 @@ namespace Common_Tools
                     if (sshkeys != null)
                     {
                         key = (Byte[])sshkeys.GetValue("ssh-public", null);
+                        sshkeys.Close();
                     }
                     if (key == null)
                     {
@@ -1108,6 +1113,11 @@ namespace Common_Tools
             {
                 console.WriteToLog("ssh copy id error: " + ex.Message);
             }
+            finally
+            {
+                if (sftpClient != null) sftpClient.Dispose();
+                if (sshClient != null) sshClient.Dispose();
+            }
             return result;
         }
 
@@ -1116,11 +1126,13 @@ namespace Common_Tools
             console.WriteLine("SSH generate id");
             var result = false;
             string unique = DateTime.Now.ToString("_yyyyMMdd-HH-mm-ss_");
+            SftpClient sftpClient = null;
+            SshClient sshClient = null;
             try
             {
                 console.WriteLine("Connecting to host " + host);
-                var sftpClient = new SftpClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
-                var sshClient = new SshClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
+                sftpClient = new SftpClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
+                sshClient = new SshClient(host, port, user, pass) { ConnectionInfo = { Timeout = connection_timeout } };
                 sshClient.Connect();
                 console.WriteLine("ssh connected");
                 sftpClient.Connect();
@@ -1146,6 +1158,8 @@ namespace Common_Tools
                         result = true;
                         console.WriteToLog("ssh generate id: success");
                     }
+                    if (sshkeys != null)
+                        sshkeys.Close();
                     sftpClient.Disconnect();
                     sshClient.Disconnect();
                 }
@@ -1157,6 +1171,11 @@ namespace Common_Tools
             catch (Exception ex)
             {
                 console.WriteToLog("ssh generate id: " + ex.Message);
+            }
+            finally
+            {
+                if (sftpClient != null) sftpClient.Dispose();
+                if (sshClient != null) sshClient.Dispose();
             }
             console.WriteLine(result);
             return result;
@@ -1617,7 +1636,8 @@ namespace Common_Tools
             byte[] a1 = File.ReadAllBytes(cert_files[0]);
             console.WriteLine(File.GetCreationTime(cert_files[1]));
             byte[] a2 = File.ReadAllBytes(cert_files[1]);
-            console.WriteLine(File.GetCreationTime(cert_files[2]));
+            if (cert_files.Length > 2)
+                console.WriteLine(File.GetCreationTime(cert_files[2]));
             byte[] bundle_res = new byte[a1.Length + a2.Length];
             Buffer.BlockCopy(a1, 0, bundle_res, 0, a1.Length);
             Buffer.BlockCopy(a2, 0, bundle_res, a1.Length, a2.Length);
@@ -1786,7 +1806,7 @@ namespace Common_Tools
                 KeyMd5 = Remote_Server_Tools.get_remote_ssl_md5(Remote_Server_Tools.KeyFile, 0, "");
             }
             console.WriteLine("cert: " + CertMd5 + "key: " + KeyMd5);
-            if (!CertMd5.Equals(KeyMd5))
+            if ("".Equals(CertMd5) || !CertMd5.Equals(KeyMd5))
             {
                 return "command=5&errorCode=254&errorMessage=Private+key+'" + Remote_Server_Tools.KeyFile + "'+doesn't+match+certificate+'" + Remote_Server_Tools.CertTempFile + "'";
             }
@@ -1937,6 +1957,7 @@ namespace Common_Tools
             catch (Exception ex)
             {
                 console.WriteLine(ex.Message);
+                return false;
             }
             return true;
         }

@@ -18,7 +18,7 @@ namespace Microsoft.Web.Administration
         Sni = 1
     }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         private string path;
         private XDocument doc;
@@ -56,6 +56,13 @@ namespace Microsoft.Web.Administration
         {
             if (doc != null)
                 doc.Save(path);
+        }
+
+        //the loaded configuration is let go; a later Sites reads the file again
+        public void Dispose()
+        {
+            doc = null;
+            sites = null;
         }
     }
 

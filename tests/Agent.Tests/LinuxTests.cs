@@ -76,6 +76,22 @@ namespace Agent.Tests
             Assert.Equal(1, authorized.Split('\n').Count(l => l.Trim() == pub));
             Assert.Contains("127.0.0.1 s3test 2222", File.ReadAllText(Path.Combine(AgentFixture.AppDir, "servers.conf")));
             Assert.Equal(1, Item(Host).ImageIndex);
+
+            //no public key to copy: the clients that connected are let go
+            object pub_key = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", null);
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Pelrevo\Agent", true))
+                key.DeleteValue("ssh-public");
+            try
+            {
+                string connections = "ss -Htnp state established '( dport = :2222 )' | grep -c pid=" + System.Diagnostics.Process.GetCurrentProcess().Id;
+                string before = AgentFixture.Shell(connections);
+                Assert.False(Remote_Server_Tools.ssh_copy_id(Host, 2222, "s3test", "s3test-pass"));
+                Assert.Equal(before, AgentFixture.Shell(connections));
+            }
+            finally
+            {
+                Registry.SetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", pub_key, RegistryValueKind.Binary);
+            }
         }
 
         [Fact]
@@ -181,6 +197,7 @@ namespace Agent.Tests
             Assert.Contains("www.example.com,*:80,;", sites);
             Assert.Contains("www.example.com,*:443,example.com;", sites);
             Assert.Contains("shop.example.com,443,www.shop.example.com;", sites);
+            Assert.Contains("blog.example.com,443,www.blog.example.com;", sites);
             Assert.Contains("TomcatSite1,*:8443,;", sites);
             Assert.Contains("api.example.com,*:8444,;", sites);
             Assert.DoesNotContain(":8080", sites);

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Common_Tools;
@@ -113,6 +114,9 @@ namespace Agent.Tests
             XElement created = bindings.Single(b => (string)b.Attribute("bindingInformation") == "*:8443:");
             Assert.Equal("https", (string)created.Attribute("protocol"));
             Assert.Equal("ABCDEF", (string)created.Attribute("certificateHash"));
+            using (var store = new X509Store("My", StoreLocation.LocalMachine))
+                store.Open(OpenFlags.ReadWrite); //the machine's store exists, as on Windows
+            Assert.False(IIS_Tools.bind_cert_to_site("Default+Web+Site", "*:443:www.local.example", "00FF"));
 
             int local_iis = IIS_Tools.iis_ver_major["local"];
             IIS_Tools.iis_ver_major["local"] = 10; //IIS 10: host name and SNI on a port that is bound already
@@ -129,7 +133,7 @@ namespace Agent.Tests
             Assert.Equal("1", (string)created.Attribute("sslFlags"));
         }
 
-        //the local Tomcat's keytool listings: an output larger than the pipe is read whole
+        //the local Tomcat's keytool listings: an output larger than the pipe is read whole, and a keytool that can't start is a failure
         [Fact]
         public void Long_output_of_a_local_tool_is_read_without_blocking()
         {
@@ -138,6 +142,7 @@ namespace Agent.Tests
             run.Start();
             Assert.True(run.Join(30000), "execute_shell_command returned");
             Assert.EndsWith("\n20000\n", output);
+            Assert.False(Remote_Server_Tools.execute_shell_command("", "-list", out output));
         }
 
         [Fact]
