@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# The remote Linux server of the tests and the run: Debian's OpenSSH server on 127.0.0.1:2222 for the user s3test
+# The remote Linux server of the tests and the run: Debian's OpenSSH server on 127.0.0.1:2222 (and 40022, above 32767) for the user s3test
 # (password s3test-pass), with example Apache, Nginx and Tomcat sites as plain files in that user's home.
 # Everything is made anew on each call; the server keeps its state in /tmp/s3_sshd.
 set -euo pipefail
@@ -13,6 +13,7 @@ rm -rf /tmp/s3_sshd && mkdir -p /tmp/s3_sshd /run/sshd
 ssh-keygen -q -t rsa -b 2048 -N '' -f /tmp/s3_sshd/host_rsa_key
 cat > /tmp/s3_sshd/sshd_config <<CONF
 Port 2222
+Port 40022
 ListenAddress 127.0.0.1
 HostKey /tmp/s3_sshd/host_rsa_key
 PidFile /tmp/s3_sshd/sshd.pid

@@ -74,7 +74,6 @@ namespace Agent_App
             catch (Exception ex)
             {
                 console.WriteLine(ex.Message);
-                return;
             }
             try
             {
@@ -283,7 +282,7 @@ namespace Agent_App
                                     if (reg_agent.ShowDialog() == DialogResult.No)
                                     {
                                         continue_flag = false;
-                                        Close();
+                                        Invoke((Action)Close);
                                         return;
                                     }
                                     else
@@ -501,6 +500,7 @@ namespace Agent_App
                 {
                     console.WriteLine(key + ": " + string.Join("\t\n", response_http.Headers.GetValues(key.ToString())));
                 }
+                response_http.Close();
                 if (response_data.Length == 0)
                 {
                     MessageBox.Show("Can't load setup file. Try update from S3 web site", "Error",
@@ -855,7 +855,7 @@ namespace Agent_App
                         if (ssh_connection_form.ShowDialog() != DialogResult.OK)
                             return;
 
-                        if (!Remote_Server_Tools.ssh_generate_id(ssh_connection_form.tb_server.Text, Convert.ToInt16(ssh_connection_form.tB_port.Text),
+                        if (!Remote_Server_Tools.ssh_generate_id(ssh_connection_form.tb_server.Text, Convert.ToInt32(ssh_connection_form.tB_port.Text),
                             ssh_connection_form.tb_user.Text, ssh_connection_form.tb_pass.Text))
                         {
                             console.WriteToLog("Error generation key pair");
@@ -920,6 +920,7 @@ namespace Agent_App
             {
                 console.WriteToLog("Server exists in server list");
                 MessageBox.Show("Server already exists in server list");
+                return;
             }
             if (ssh_connection_form.rb_lin.Checked)
             {
@@ -980,6 +981,7 @@ namespace Agent_App
             Commands.configuration_changed = 1;
             if (Remote_Server_Tools.SSHclients.Keys.Contains(selected_ip))
             {
+                Remote_Server_Tools.SSHclients[selected_ip].Dispose();
                 Remote_Server_Tools.SSHclients.Remove(selected_ip);
             }
             Commands.readServerList();

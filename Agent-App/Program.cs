@@ -28,13 +28,15 @@ namespace Agent_App
         public static Region CreateRegion(int width, int height, int radius)
         {
             int d = radius * 2;
-            GraphicsPath path = new GraphicsPath();
-            path.AddArc(0, 0, d, d, 180, 90);
-            path.AddArc(width - d, 0, d, d, 270, 90);
-            path.AddArc(width - d, height - d, d, d, 0, 90);
-            path.AddArc(0, height - d, d, d, 90, 90);
-            path.CloseFigure();
-            return new Region(path);
+            using (GraphicsPath path = new GraphicsPath())
+            {
+                path.AddArc(0, 0, d, d, 180, 90);
+                path.AddArc(width - d, 0, d, d, 270, 90);
+                path.AddArc(width - d, height - d, d, d, 0, 90);
+                path.AddArc(0, height - d, d, d, 90, 90);
+                path.CloseFigure();
+                return new Region(path);
+            }
         }
     }
 }

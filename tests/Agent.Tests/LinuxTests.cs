@@ -32,17 +32,29 @@ namespace Agent.Tests
             if (Remote_Server_Tools.key_data == null)
                 agent.SetKeysFromS3();
             agent.ClickMenu("Server", "Add remote server");
+            Connect("2222");
+            AgentFixture.AnswerMessageBox("OK");
+            AgentFixture.Wait(() => Commands.servers_available[Host] == 1, 30);
+        }
+
+        //the SSH connection dialog, answered with the test user
+        private static void Connect(string port)
+        {
             SSH_Connection_Form dialog = AgentFixture.WaitForm<SSH_Connection_Form>();
             dialog.Invoke((Action)(() =>
             {
                 dialog.tb_server.Text = Host;
-                dialog.tB_port.Text = "2222";
+                dialog.tB_port.Text = port;
                 dialog.tb_user.Text = "s3test";
                 dialog.tb_pass.Text = "s3test-pass";
             }));
             AgentFixture.Click(dialog, "OK");
-            AgentFixture.AnswerMessageBox("OK");
-            AgentFixture.Wait(() => Commands.servers_available[Host] == 1, 30);
+        }
+
+        //this process's SSH connections to the server
+        private static int Connections()
+        {
+            return int.Parse(AgentFixture.Shell("ss -Htnp state established '( dport = :2222 )' | grep -c pid=" + System.Diagnostics.Process.GetCurrentProcess().Id));
         }
 
         private static Hashtable Run(string command, params string[] pairs)
@@ -77,16 +89,26 @@ namespace Agent.Tests
             Assert.Contains("127.0.0.1 s3test 2222", File.ReadAllText(Path.Combine(AgentFixture.AppDir, "servers.conf")));
             Assert.Equal(1, Item(Host).ImageIndex);
 
+            //the same server again: only the warning
+            ToolStripItem add = agent.MenuItem("Server", "Add remote server");
+            var added = new System.Threading.ManualResetEvent(false);
+            agent.Form.BeginInvoke((Action)(() => { add.PerformClick(); added.Set(); }));
+            SSH_Connection_Form again = AgentFixture.WaitForm<SSH_Connection_Form>();
+            again.Invoke((Action)(() => again.tb_server.Text = Host));
+            AgentFixture.Click(again, "OK");
+            AgentFixture.AnswerMessageBox("OK");
+            Assert.True(added.WaitOne(30000), "no other message");
+            Assert.Equal(1, File.ReadAllLines(Path.Combine(AgentFixture.AppDir, "servers.conf")).Count(l => l.Trim() == "127.0.0.1 s3test 2222"));
+
             //no public key to copy: the clients that connected are let go
             object pub_key = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", null);
             using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Pelrevo\Agent", true))
                 key.DeleteValue("ssh-public");
             try
             {
-                string connections = "ss -Htnp state established '( dport = :2222 )' | grep -c pid=" + System.Diagnostics.Process.GetCurrentProcess().Id;
-                string before = AgentFixture.Shell(connections);
+                int before = Connections();
                 Assert.False(Remote_Server_Tools.ssh_copy_id(Host, 2222, "s3test", "s3test-pass"));
-                Assert.Equal(before, AgentFixture.Shell(connections));
+                Assert.Equal(before, Connections());
             }
             finally
             {
@@ -129,11 +151,41 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void Linux_server_removed_from_the_list_is_disconnected()
+        {
+            Server();
+            string conf = Path.Combine(AgentFixture.AppDir, "servers.conf");
+            string servers = File.ReadAllText(conf);
+            Assert.True(Remote_Server_Tools.SSHclients[Host].IsConnected);
+            int before = Connections();
+            try
+            {
+                agent.Form.Invoke((Action)(() =>
+                {
+                    Item(Host).Selected = true;
+                    agent.Form.lv_servers.ContextMenuStrip.Items[0].PerformClick();
+                }));
+                Assert.DoesNotContain(Host, File.ReadAllText(conf));
+                Assert.Equal(before - 1, Connections());
+            }
+            finally
+            {
+                File.WriteAllText(conf, servers);
+                agent.Form.Invoke((Action)(() => Commands.readServerList()));
+            }
+        }
+
+        [Fact]
         public void Keys_generated_on_the_remote_server_are_stored()
         {
             byte[] old_id = Remote_Server_Tools.key_data;
             object old_pub = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-public", null);
-            Assert.True(Remote_Server_Tools.ssh_generate_id(Host, 2222, "s3test", "s3test-pass"));
+            agent.Form.Invoke((Action)(() => agent.MenuItem("Set SSH keys").Visible = true));
+            agent.ClickMenu("Set SSH keys");
+            AgentFixture.Click(AgentFixture.WaitForm<Key_generation_type>(), "Generate keys on a remote Linux server");
+            Connect("40022"); //a port above 32767
+            AgentFixture.AnswerMessageBox("OK");
+            Assert.NotEqual(old_id, Remote_Server_Tools.key_data);
             byte[] id = (byte[])Registry.GetValue(@"HKEY_CURRENT_USER\Software\Pelrevo\Agent", "ssh-id", null);
             Assert.Equal(id, Remote_Server_Tools.key_data);
             Assert.Contains("PRIVATE KEY", Encoding.ASCII.GetString(id));
