@@ -1115,8 +1115,10 @@ namespace Common_Tools
             }
             finally
             {
-                if (sftpClient != null) sftpClient.Dispose();
-                if (sshClient != null) sshClient.Dispose();
+                if (sftpClient != null)
+                    sftpClient.Dispose();
+                if (sshClient != null)
+                    sshClient.Dispose();
             }
             return result;
         }
@@ -1174,8 +1176,10 @@ namespace Common_Tools
             }
             finally
             {
-                if (sftpClient != null) sftpClient.Dispose();
-                if (sshClient != null) sshClient.Dispose();
+                if (sftpClient != null)
+                    sftpClient.Dispose();
+                if (sshClient != null)
+                    sshClient.Dispose();
             }
             console.WriteLine(result);
             return result;
